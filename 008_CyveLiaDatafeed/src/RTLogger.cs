@@ -169,7 +169,7 @@ namespace CyveLia.Datafeed
       get
       {
         lock (sLock) {
-          return (level <= LogLevel.Verbose);
+          return (level <= LogLevel.Debug);
         }
       }
     }

@@ -732,7 +732,7 @@ namespace CyveLia.Datafeed
             }
             // This check runs after the finally, so the buffer is always freed before a rejected
             // value throws.
-            if (err != ErrorCode.Success)
+            if (err != ErrorCode.NoError)
             {
                 throw new DatafeedException(err, "SetString", $"Failed to set string, fid: {fid} value: {value}");
             }
@@ -760,7 +760,7 @@ namespace CyveLia.Datafeed
             {
                 throw new DatafeedException(ErrorCode.Unknown, "SetFidField", $"The wrapper encountered an error, fidfld: {fidfld}");
             }
-            if (err != ErrorCode.Success)
+            if (err != ErrorCode.NoError)
             {
                 throw new DatafeedException(err, "SetFidField", $"Failed to set fidfield, fidfld: {fidfld}");
             }
@@ -791,7 +791,7 @@ namespace CyveLia.Datafeed
             }
             // As in SetString, a rejected append is reported through err only after the string
             // buffer is freed.
-            if (err != ErrorCode.Success)
+            if (err != ErrorCode.NoError)
             {
                 throw new DatafeedException(err, "AppendString", $"Failed to append string, fid: {fid} value: {value}");
             }
@@ -816,7 +816,7 @@ namespace CyveLia.Datafeed
             {
                 throw new DatafeedException(ErrorCode.Unknown, "AppendFidField", $"The wrapper encountered an error, fidfld: {fidfld}");
             }
-            if (err != ErrorCode.Success)
+            if (err != ErrorCode.NoError)
             {
                 throw new DatafeedException(err, "AppendFidField", $"Failed to append fidfield, fidfld: {fidfld}");
             }
