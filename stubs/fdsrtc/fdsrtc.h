@@ -83,8 +83,9 @@ rt_rec *RT_Record_new(void);
 void RT_Record_delete(rt_rec *r);
 void rt_record_assign_msg(rt_rec *r, const rt_msg *m);
 
-/* properties, for the consumer */
+/* properties and settings files, for the consumer */
 const char *rt_property(const char *name);
+int rt_read_settings(const char *path, void (*fn)(void *ctx, const char *name, const char *value), void *ctx);
 
 /* logging */
 void rt_log(int severity, const char *file, int line, const char *fmt, ...);
