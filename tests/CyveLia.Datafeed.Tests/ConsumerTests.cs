@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using CyveLia.Datafeed;
@@ -61,6 +62,16 @@ namespace CyveLia.Datafeed.Tests
             Assert.Equal(ErrorCode.Exists, Assert.Throws<DatafeedException>(() => c.Connect()).ErrorCode);
             c.Disconnect();
             Assert.Equal(ErrorCode.NoConn, Assert.Throws<DatafeedException>(() => c.Connect()).ErrorCode);
+
+            var dir = Directory.CreateTempSubdirectory().FullName;
+            File.WriteAllText(Path.Combine(dir, "EDF.cfg"), "# settings\nconnection = bob@" + server.HostPort + "\n");
+            using (var fromConfig = new RTConsumer(dir))
+            {
+                Assert.Equal("bob@" + server.HostPort, fromConfig.ConnInfo);
+                fromConfig.Connect();
+                Assert.True(fromConfig.IsConnected);
+            }
+            Assert.Throws<DatafeedException>(() => new RTConsumer(Path.Combine(dir, "missing.cfg")));
         }
 
         [Fact]
