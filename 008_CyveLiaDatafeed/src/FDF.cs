@@ -35,7 +35,7 @@ namespace CyveLia.Datafeed
         #region RTApi_H
 
         [System.Runtime.InteropServices.DllImport("fdsrtc_vc143_win32", EntryPoint="FDF_get_property")]
-        [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U8)]
+        [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U4)]
         static extern private uint FDF_get_property(IntPtr name, IntPtr dest, IntPtr def_val);
 
         /// <summary>
@@ -1161,7 +1161,7 @@ namespace CyveLia.Datafeed
         }
 
         [System.Runtime.InteropServices.DllImport("fdsrtc_vc143_win32", EntryPoint="FDF_message_queue_size")]
-        [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U8)]
+        [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U4)]
         static extern private uint FDF_message_queue_size();
 
         /// <summary>

@@ -79,8 +79,11 @@ static void write_line(int severity, const char *file, int line, const char *msg
     pthread_mutex_unlock(&log_mx);
 }
 
+/* The file name is logged without its folder, whichever separator the caller's path uses. */
 void rt_log_p_c(int severity, const char *msg, unsigned size, const char *filename, int line)
 {
+    for (const char *p = filename; p && *p; p++)
+        if (*p == '/' || *p == '\\') filename = p + 1;
     write_line(severity, filename, line, msg ? msg : "", msg ? (int)size : 0);
 }
 
