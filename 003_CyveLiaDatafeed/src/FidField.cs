@@ -14,13 +14,13 @@ namespace CyveLia.Datafeed
       // Property: Fld ID
       public RTFieldId Id
       {
-         get { return m_fieldDef.Id; }
+         get { return m_fieldDef.FieldId; }
       }
 
       // Property: Field's type
       public Enum ValueType
       {
-         get { return m_fieldDef.ValueType; }
+         get { return m_fieldDef.Type; }
       }
 
       // Property: Name
@@ -92,7 +92,7 @@ namespace CyveLia.Datafeed
             // The type is shifted down by 3 before the switch, so each case label matches the
             // stored type minus 3. Numeric kinds compare as long, decimal or double values. Any
             // other kind falls through to ordinal-style string comparison.
-            switch (m_fieldDef.ValueType - 3)
+            switch (m_fieldDef.Type - 3)
             {
                case RTFieldType.Reserved:
                case RTFieldType.Decimal:
@@ -138,7 +138,7 @@ namespace CyveLia.Datafeed
             return false;
          // Uses the same shifted-type mapping as CompareTo. Numeric values compare by parsed
          // value, so "007" equals "7" for long-typed fields.
-         switch (m_fieldDef.ValueType - 3)
+         switch (m_fieldDef.Type - 3)
          {
             case RTFieldType.Reserved:
             case RTFieldType.Decimal:

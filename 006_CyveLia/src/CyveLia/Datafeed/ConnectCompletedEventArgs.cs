@@ -103,7 +103,7 @@ namespace CyveLia.Datafeed
 			catch (Exception ex)
 			{
 				exception = ex;
-				Trace.WriteLineIf(RTLogger.TraceWarning, string.Format("[{2}] CyveLia::Datafeed::ConnectCompletedEventArgs::try_parse, Fail to parse {0} to Field ID, ex:\n{1}", val, exception, DateTime.Now.ToString(RTLogger.DateTimeFormat)));
+				Trace.WriteLineIf(RTLogger.TraceWarning, string.Format("[{2}] CyveLia::Datafeed::ConnectCompletedEventArgs::try_parse, Fail to parse {0} to Field ID, ex:\n{1}", val, exception, DateTime.Now.ToString("MM/dd HH:mm:ss.fff")));
 				return false;
 			}
 			GC.KeepAlive(this);
