@@ -1,7 +1,7 @@
 using System;
 using System.Windows;
 using System.Windows.Input;
-using installer_bundle.BootstrapperApplication.Model;
+using static installer_bundle.BootstrapperApplication.Model;
 using installer_bundle.BootstrapperApplication.Views;
 
 namespace installer_bundle.BootstrapperApplication.ViewModels

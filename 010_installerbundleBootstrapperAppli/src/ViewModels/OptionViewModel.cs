@@ -5,7 +5,7 @@ using System.Windows;
 using System.Windows.Forms;
 using System.Windows.Input;
 using System.Windows.Threading;
-using installer_bundle.BootstrapperApplication.Model;
+using static installer_bundle.BootstrapperApplication.Model;
 using installer_bundle.BootstrapperApplication.Enums;
 using System.Resources;
 using installer_bundle.BootstrapperApplication.Views;
