@@ -514,6 +514,7 @@ consumer *RT_Consumer_get_default(void)
 }
 
 void RT_Consumer_destroy_window(consumer *c);
+bool RT_Consumer_clear_queue(consumer *c);
 
 void RT_Consumer_delete(consumer *c)
 {
@@ -522,8 +523,7 @@ void RT_Consumer_delete(consumer *c)
     stop_connection(c);
     if (c->async_on) pthread_join(c->async_thr, NULL);
     stop_connection(c);
-    drop_queued(c, 0);
-    while (c->qh) { item *it = c->qh; c->qh = it->next; free_item(it); }
+    RT_Consumer_clear_queue(c);
     free_subs(c->subs);
     free_subs(c->dead);
     for (int i = 0; i < c->nservices; i++) free(c->services[i]);

@@ -1,4 +1,3 @@
-using System.Windows;
 using System.Windows.Input;
 using Microsoft.Tools.WindowsInstallerXml.Bootstrapper;
 using installer_bundle.BootstrapperApplication.Enums;
@@ -58,14 +57,7 @@ namespace installer_bundle.BootstrapperApplication.ViewModels
         {
             get
             {
-                return cancelCommand ?? (cancelCommand = new RelayCommand(param =>
-                {
-                    lock (this)
-                    {
-                        var result = MessageBox.Show("Are you sure you want to cancel?", "Cancel", MessageBoxButton.YesNo);
-                        MainWindowViewModel.Canceled = result == MessageBoxResult.Yes;
-                    }
-                }));
+                return cancelCommand ?? (cancelCommand = new RelayCommand(param => ConfirmCancel()));
             }
         }
     }

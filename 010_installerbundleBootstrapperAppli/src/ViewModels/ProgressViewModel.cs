@@ -1,5 +1,4 @@
 using System;
-using System.Windows;
 using System.Windows.Input;
 
 namespace installer_bundle.BootstrapperApplication.ViewModels
@@ -40,14 +39,7 @@ namespace installer_bundle.BootstrapperApplication.ViewModels
         {
             get
             {
-                return cancelCommand ?? (cancelCommand = new RelayCommand(param =>
-                {
-                    lock (this)
-                    {
-                        var result = MessageBox.Show("Are you sure you want to cancel?", "Cancel", MessageBoxButton.YesNo);
-                        MainWindowViewModel.Canceled = result == MessageBoxResult.Yes;
-                    }
-                }));
+                return cancelCommand ?? (cancelCommand = new RelayCommand(param => ConfirmCancel()));
             }
         }
     }

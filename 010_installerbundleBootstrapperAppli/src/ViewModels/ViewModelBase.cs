@@ -1,4 +1,5 @@
 using System.ComponentModel;
+using System.Windows;
 using Microsoft.Tools.WindowsInstallerXml.Bootstrapper;
 using installer_bundle.BootstrapperApplication.Enums;
 
@@ -30,6 +31,16 @@ namespace installer_bundle.BootstrapperApplication.ViewModels
         }
 
         public event PropertyChangedEventHandler PropertyChanged;
+
+        /// <summary>Asks the user to confirm a cancel and records the answer.</summary>
+        protected void ConfirmCancel()
+        {
+            lock (this)
+            {
+                var result = MessageBox.Show("Are you sure you want to cancel?", "Cancel", MessageBoxButton.YesNo);
+                MainWindowViewModel.Canceled = result == MessageBoxResult.Yes;
+            }
+        }
 
         protected void OnPropertyChanged(string propertyName)
         {
