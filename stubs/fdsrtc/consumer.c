@@ -520,7 +520,6 @@ void RT_Consumer_delete(consumer *c)
 {
     if (!c || c == RT_Consumer_get_default()) return;
     RT_Consumer_destroy_window(c);
-    stop_connection(c);
     if (c->async_on) pthread_join(c->async_thr, NULL);
     stop_connection(c);
     RT_Consumer_clear_queue(c);
@@ -1035,13 +1034,7 @@ bool RT_Consumer_get_record(consumer *c, int tag, rt_rec *out, int *err)
     pthread_mutex_lock(&c->mx);
     sub *s = find_sub(c, tag);
     *err = !s ? RT_NOTFOUND : !s->has_rec ? RT_NOTFOUND : RT_NOERROR;
-    if (*err == RT_NOERROR) {
-        rt_flist_copy(&out->f, &s->rec->f);
-        rt_setstr(&out->key, s->rec->key);
-        rt_setstr(&out->perms, s->rec->perms);
-        rt_setstr(&out->stale_rsn, s->rec->stale_rsn);
-        out->stale = s->rec->stale;
-    }
+    if (*err == RT_NOERROR) rt_record_assign(out, s->rec);
     pthread_mutex_unlock(&c->mx);
     return true;
 }

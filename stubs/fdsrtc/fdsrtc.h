@@ -82,6 +82,7 @@ void RT_Message_delete(rt_msg *m);
 rt_rec *RT_Record_new(void);
 void RT_Record_delete(rt_rec *r);
 void rt_record_assign_msg(rt_rec *r, const rt_msg *m);
+void rt_record_assign(rt_rec *r, const rt_rec *o);
 
 /* properties and settings files, for the consumer */
 const char *rt_property(const char *name);

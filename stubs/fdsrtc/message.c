@@ -390,15 +390,27 @@ rt_rec *RT_Record_new_from_msg(const rt_msg *m)
     return r;
 }
 
+static void copy_str(char **dst, const char *src)
+{
+    free(*dst);
+    *dst = src ? rt_strdup(src) : NULL;
+}
+
+/* Makes r a copy of o: its fields, key, stale and permission state. */
+void rt_record_assign(rt_rec *r, const rt_rec *o)
+{
+    rt_flist_copy(&r->f, &o->f);
+    copy_str(&r->key, o->key);
+    copy_str(&r->perms, o->perms);
+    copy_str(&r->stale_rsn, o->stale_rsn);
+    r->stale = o->stale;
+}
+
 rt_rec *RT_Record_new_copy(const rt_rec *o)
 {
     if (!o) return NULL;
     rt_rec *r = RT_Record_new();
-    rt_flist_copy(&r->f, &o->f);
-    r->key = o->key ? rt_strdup(o->key) : NULL;
-    r->perms = o->perms ? rt_strdup(o->perms) : NULL;
-    r->stale_rsn = o->stale_rsn ? rt_strdup(o->stale_rsn) : NULL;
-    r->stale = o->stale;
+    rt_record_assign(r, o);
     return r;
 }
 
