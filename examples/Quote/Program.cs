@@ -28,8 +28,8 @@ var end = DateTime.Now.AddSeconds(int.Parse(args[1]));
 while (DateTime.Now < end) consumer.Dispatch(100);
 
 var snap = consumer.Request(new RTRequest(args[2], args[3], true), print);
-while (snap.Count == 0) consumer.Dispatch(100);
-Console.WriteLine(consumer.GetRecord(snap));
+while (snap.Count == 0 && consumer.IsConnected) consumer.Dispatch(100);
+if (snap.Count > 0) Console.WriteLine(consumer.GetRecord(snap));
 
 subs.ForEach(consumer.Cancel);
 consumer.Disconnect();
