@@ -12,7 +12,7 @@ namespace installer_bundle.BootstrapperApplication
     /// </summary>
     public class BundleInfo
     {
-        private static readonly XNamespace Ns = "http://schemas.microsoft.com/wix/2010/BootstrapperApplicationData";
+        private static readonly XNamespace _ns = "http://schemas.microsoft.com/wix/2010/BootstrapperApplicationData";
 
         public BundleAttributes BundleAttributes { get; private set; }
 
@@ -22,11 +22,11 @@ namespace installer_bundle.BootstrapperApplication
         {
             var path = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "BootstrapperApplicationData.xml");
             var root = XDocument.Load(path).Root;
-            var bundle = root.Element(Ns + "WixBundleProperties");
+            var bundle = root.Element(_ns + "WixBundleProperties");
             return new BundleInfo
             {
                 BundleAttributes = new BundleAttributes { DisplayName = (string)bundle?.Attribute("DisplayName") ?? string.Empty },
-                PackageVersions = root.Elements(Ns + "WixPackageProperties")
+                PackageVersions = root.Elements(_ns + "WixPackageProperties")
                     .ToDictionary(p => (string)p.Attribute("Package"), p => (string)p.Attribute("Version") ?? string.Empty),
             };
         }

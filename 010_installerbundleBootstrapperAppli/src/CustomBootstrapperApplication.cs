@@ -7,8 +7,8 @@ namespace installer_bundle.BootstrapperApplication
 {
     /// <summary>
     /// The class Burn loads (BootstrapperCore.config names this assembly): it runs the silent
-    /// uninstall when Burn asks for no user interface, else the installer's window, on this
-    /// thread's dispatcher, and then quits the engine.
+    /// uninstall when Burn asks to uninstall without the full user interface, else the installer's
+    /// window, on this thread's dispatcher, and then quits the engine.
     /// </summary>
     public class CustomBootstrapperApplication : Microsoft.Tools.WindowsInstallerXml.Bootstrapper.BootstrapperApplication
     {
@@ -18,7 +18,7 @@ namespace installer_bundle.BootstrapperApplication
         {
             Dispatcher = Dispatcher.CurrentDispatcher;
             var model = new Model(this);
-            if (Command.Display == Display.Full || Command.Display == Display.Passive)
+            if (Command.Action != LaunchAction.Uninstall || Command.Display == Display.Full)
             {
                 var viewModel = new MainWindowViewModel(model);
                 new MainWindow(viewModel).Show();

@@ -16,12 +16,15 @@ namespace installer_bundle.BootstrapperApplication
     public class MainWindowViewModel : INotifyPropertyChanged
     {
         private const int UserExit = 1602;
-        private object currentView;
-        private bool canceled, started;
+        private object _currentView;
+        private bool _canceled;
+        private bool _started;
 
         public MainWindowViewModel(Model model)
         {
             Model = model;
+            // Until an apply's status replaces it, the run ends as the user's exit.
+            Model.FinalResult = UserExit;
             InstallViewModel = new InstallViewModel(this);
             OptionViewModel = new OptionViewModel(this);
             ConnectionInfoViewModel = new ConnectionInfoViewModel(this);
@@ -67,13 +70,12 @@ namespace installer_bundle.BootstrapperApplication
         /// </summary>
         public bool Canceled
         {
-            get { return canceled; }
+            get { return _canceled; }
             set
             {
-                canceled = value;
-                if (value && !started)
+                _canceled = value;
+                if (value && !_started)
                 {
-                    Model.FinalResult = UserExit;
                     Model.Bootstrapper.Dispatcher.InvokeShutdown();
                 }
             }
@@ -88,10 +90,10 @@ namespace installer_bundle.BootstrapperApplication
 
         public object CurrentView
         {
-            get { return currentView; }
+            get { return _currentView; }
             set
             {
-                currentView = value;
+                _currentView = value;
                 PropertyChanged?.Invoke(this, new PropertyChangedEventArgs("CurrentView"));
             }
         }
@@ -101,7 +103,7 @@ namespace installer_bundle.BootstrapperApplication
         /// <summary>Plans the action; OptionViewModel applies it once planned.</summary>
         public void PlanAction(LaunchAction action)
         {
-            started = true;
+            _started = true;
             Model.Engine.Plan(action);
         }
 

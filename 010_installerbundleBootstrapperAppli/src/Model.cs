@@ -13,18 +13,18 @@ namespace installer_bundle.BootstrapperApplication
     {
         private const string InstallDirVariable = "InstallFolder";
         private const string InstallLevelVariable = "InstallLevel";
-        private readonly Dictionary<string, PackageState> installed = new Dictionary<string, PackageState>();
-        private readonly HashSet<string> olderInstalled = new HashSet<string>();
+        private readonly Dictionary<string, PackageState> _installed = new Dictionary<string, PackageState>();
+        private readonly HashSet<string> _olderInstalled = new HashSet<string>();
 
         public Model(CustomBootstrapperApplication bootstrapper)
         {
             Bootstrapper = bootstrapper;
             BundleInfo = BundleInfo.Load();
-            bootstrapper.DetectPackageComplete += (sender, e) => installed[e.PackageId] = e.State;
+            bootstrapper.DetectPackageComplete += (sender, e) => _installed[e.PackageId] = e.State;
             bootstrapper.DetectRelatedMsiPackage += (sender, e) =>
             {
                 if (e.Operation == RelatedOperation.MajorUpgrade || e.Operation == RelatedOperation.MinorUpdate)
-                    olderInstalled.Add(e.PackageId);
+                    _olderInstalled.Add(e.PackageId);
             };
         }
 
@@ -34,7 +34,7 @@ namespace installer_bundle.BootstrapperApplication
 
         public BundleInfo BundleInfo { get; private set; }
 
-        /// <summary>The exit code the engine quits with: the status of the last apply.</summary>
+        /// <summary>The exit code the engine quits with: the status of the last apply, else the user exit.</summary>
         public int FinalResult { get; set; }
 
         public string InstallDir
@@ -76,13 +76,13 @@ namespace installer_bundle.BootstrapperApplication
         public bool GetInstalledPackageStatus(string packageId)
         {
             PackageState state;
-            return installed.TryGetValue(packageId, out state) && state == PackageState.Present;
+            return _installed.TryGetValue(packageId, out state) && state == PackageState.Present;
         }
 
         /// <summary>Whether detection found an older version of the package, which this bundle upgrades.</summary>
         public bool GetOldPackageStatus(string packageId)
         {
-            return olderInstalled.Contains(packageId);
+            return _olderInstalled.Contains(packageId);
         }
 
         public string GetPackageVersion(string packageId)

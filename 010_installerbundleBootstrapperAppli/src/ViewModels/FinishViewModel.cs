@@ -6,7 +6,7 @@ namespace installer_bundle.BootstrapperApplication.ViewModels
     /// <summary>The finish screen: what was done, or that it failed, and Close.</summary>
     public class FinishViewModel : ViewModelBase
     {
-        private ICommand closeCommand;
+        private ICommand _closeCommand;
 
         public FinishViewModel(MainWindowViewModel mainViewModel) : base(mainViewModel)
         {
@@ -32,7 +32,14 @@ namespace installer_bundle.BootstrapperApplication.ViewModels
 
         public ICommand CloseCommand
         {
-            get { return closeCommand ?? (closeCommand = new RelayCommand(param => Bootstrapper.Dispatcher.InvokeShutdown())); }
+            get
+            {
+                if (_closeCommand == null)
+                {
+                    _closeCommand = new RelayCommand(param => Bootstrapper.Dispatcher.InvokeShutdown());
+                }
+                return _closeCommand;
+            }
         }
     }
 }

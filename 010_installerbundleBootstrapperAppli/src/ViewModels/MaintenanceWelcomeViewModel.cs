@@ -11,7 +11,10 @@ namespace installer_bundle.BootstrapperApplication.ViewModels
     /// </summary>
     public class MaintenanceWelcomeViewModel : ViewModelBase
     {
-        private ICommand modifyCommand, repairCommand, uninstallCommand, cancelCommand;
+        private ICommand _modifyCommand;
+        private ICommand _repairCommand;
+        private ICommand _uninstallCommand;
+        private ICommand _cancelCommand;
 
         public MaintenanceWelcomeViewModel(MainWindowViewModel mainViewModel) : base(mainViewModel)
         {
@@ -21,11 +24,15 @@ namespace installer_bundle.BootstrapperApplication.ViewModels
         {
             get
             {
-                return modifyCommand ?? (modifyCommand = new RelayCommand(param =>
+                if (_modifyCommand == null)
                 {
-                    InstallationMode = InstallationMode.Modify;
-                    MainWindowViewModel.CurrentView = new OptionView(MainWindowViewModel.OptionViewModel);
-                }));
+                    _modifyCommand = new RelayCommand(param =>
+                    {
+                        InstallationMode = InstallationMode.Modify;
+                        MainWindowViewModel.CurrentView = new OptionView(MainWindowViewModel.OptionViewModel);
+                    });
+                }
+                return _modifyCommand;
             }
         }
 
@@ -33,11 +40,15 @@ namespace installer_bundle.BootstrapperApplication.ViewModels
         {
             get
             {
-                return repairCommand ?? (repairCommand = new RelayCommand(param =>
+                if (_repairCommand == null)
                 {
-                    InstallationMode = InstallationMode.Repair;
-                    MainWindowViewModel.PlanAction(LaunchAction.Repair);
-                }));
+                    _repairCommand = new RelayCommand(param =>
+                    {
+                        InstallationMode = InstallationMode.Repair;
+                        MainWindowViewModel.PlanAction(LaunchAction.Repair);
+                    });
+                }
+                return _repairCommand;
             }
         }
 
@@ -45,11 +56,15 @@ namespace installer_bundle.BootstrapperApplication.ViewModels
         {
             get
             {
-                return uninstallCommand ?? (uninstallCommand = new RelayCommand(param =>
+                if (_uninstallCommand == null)
                 {
-                    InstallationMode = InstallationMode.Uninstall;
-                    MainWindowViewModel.PlanAction(LaunchAction.Uninstall);
-                }));
+                    _uninstallCommand = new RelayCommand(param =>
+                    {
+                        InstallationMode = InstallationMode.Uninstall;
+                        MainWindowViewModel.PlanAction(LaunchAction.Uninstall);
+                    });
+                }
+                return _uninstallCommand;
             }
         }
 
@@ -57,7 +72,11 @@ namespace installer_bundle.BootstrapperApplication.ViewModels
         {
             get
             {
-                return cancelCommand ?? (cancelCommand = new RelayCommand(param => ConfirmCancel()));
+                if (_cancelCommand == null)
+                {
+                    _cancelCommand = new RelayCommand(param => ConfirmCancel());
+                }
+                return _cancelCommand;
             }
         }
     }

@@ -6,9 +6,9 @@ namespace installer_bundle.BootstrapperApplication.ViewModels
     /// <summary>The progress screen: the overall percentage and the package being worked on.</summary>
     public class ProgressViewModel : ViewModelBase
     {
-        private int progress;
-        private string message;
-        private ICommand cancelCommand;
+        private int _progress;
+        private string _message;
+        private ICommand _cancelCommand;
 
         public ProgressViewModel(MainWindowViewModel mainViewModel) : base(mainViewModel)
         {
@@ -16,14 +16,14 @@ namespace installer_bundle.BootstrapperApplication.ViewModels
 
         public int Progress
         {
-            get { return progress; }
-            set { progress = value; OnPropertyChanged("Progress"); }
+            get { return _progress; }
+            set { _progress = value; OnPropertyChanged("Progress"); }
         }
 
         public string Message
         {
-            get { return message; }
-            set { message = value; OnPropertyChanged("Message"); }
+            get { return _message; }
+            set { _message = value; OnPropertyChanged("Message"); }
         }
 
         internal void Report(int percentage, string packageId)
@@ -39,7 +39,11 @@ namespace installer_bundle.BootstrapperApplication.ViewModels
         {
             get
             {
-                return cancelCommand ?? (cancelCommand = new RelayCommand(param => ConfirmCancel()));
+                if (_cancelCommand == null)
+                {
+                    _cancelCommand = new RelayCommand(param => ConfirmCancel());
+                }
+                return _cancelCommand;
             }
         }
     }
