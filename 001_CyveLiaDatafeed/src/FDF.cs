@@ -64,7 +64,7 @@ namespace CyveLia.Datafeed
         /// <seealso cref="SetProperty"/>
         /// <seealso cref="LoadProperty"/>
         [DllImport("fdsrtc_vc143_win32d", EntryPoint = "FDF_get_property")]
-        [return: MarshalAs(UnmanagedType.U8)]
+        [return: MarshalAs(UnmanagedType.U4)]
         static extern uint FDF_get_property(IntPtr name, /*RTString*/ IntPtr dest, /*RTString*/ IntPtr def_val);
 
         // FDF.swg
@@ -538,7 +538,7 @@ namespace CyveLia.Datafeed
         /// This method queries the FDF library for the current size in bytes of RT message queue.
         /// </summary>
         [DllImport("fdsrtc_vc143_win32d", EntryPoint = "FDF_message_queue_size")]
-        [return: MarshalAs(UnmanagedType.U8)]
+        [return: MarshalAs(UnmanagedType.U4)]
         static extern uint FDF_message_queue_size();
 
         // FDF.swg
@@ -723,7 +723,7 @@ namespace CyveLia.Datafeed
 				Marshal.FreeHGlobal(ci);
 				if (err != ErrorCode.NoError)
 				{
-					throw new DatafeedException(err, "ConnInfo.set", $"Failed to set conn info, connInfo: {value}");
+					throw new DatafeedException(err, "ConnInfo.set", "Failed to set conn info, connInfo: [excluded]");
 				}
 			}
 		}
@@ -1161,16 +1161,19 @@ namespace CyveLia.Datafeed
             // Every request shares the same wrapper function pointer and a zero closure. Routing
             // is done only by tag.
             IntPtr wrapperptr = Marshal.GetFunctionPointerForDelegate(msgCbWrapper);
-            // The library lock is not held across the native request call.
-            ErrorCode err = FDF_request(req.mImpl, wrapperptr, IntPtr.Zero, out int tag);
-            sub.Tag = tag;
-            // The tag is only known after FDF_request returns, so the subscription is added
-            // afterwards. Until then, a message for this tag finds no entry and is dropped by the
-            // wrapper.
+            ErrorCode err;
+            // The library lock is held across the native request call, so a message for the new
+            // tag waits in the wrapper until the subscription has been added.
             using (var mutex = new FDFLockGuard())
             {
-                // Hashtable.Add throws if the tag is already present.
-                subscriptions.Add(tag, sub);
+                err = FDF_request(req.mImpl, wrapperptr, IntPtr.Zero, out int tag);
+                sub.Tag = tag;
+                // Hashtable.Add throws if the tag is already present. A request that failed
+                // outright is not added.
+                if (err == ErrorCode.NoError || err == ErrorCode.NoServ || err == ErrorCode.NoConn)
+                {
+                    subscriptions.Add(tag, sub);
+                }
             }
             // NoServ and NoConn are not treated as failures. The request is queued, a warning is
             // logged, and the subscription is returned as usual.
@@ -1184,8 +1187,7 @@ namespace CyveLia.Datafeed
             }
             else if (err != ErrorCode.NoError)
             {
-                // Any other error throws. The subscription has already been added to the map at
-                // this point.
+                // Any other error throws. The subscription was not added to the map.
                 throw new DatafeedException(err, "Request", $"Failed to make request, req: {req} callback: {callback}");
             }
             return sub;
@@ -1317,9 +1319,12 @@ namespace CyveLia.Datafeed
                 throw new DatafeedException(ErrorCode.Inval, "GetRecord", "sub cannot be null", new ArgumentNullException("sub"));
             }
             RTRecord r = new RTRecord();
-            // The native status is ignored, so the record is returned whether or not the tag was
-            // valid.
-            FDF_get_record(sub.Tag, r.mImpl);
+            // A native error status means the tag is no longer valid, so an exception is thrown.
+            ErrorCode err = FDF_get_record(sub.Tag, r.mImpl);
+            if (err != ErrorCode.NoError)
+            {
+                throw new DatafeedException(err, "GetRecord", $"Failed to get record, sub: {sub}");
+            }
             return r;
         }
 
