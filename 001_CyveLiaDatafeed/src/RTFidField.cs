@@ -219,7 +219,7 @@ namespace CyveLia.Datafeed {
 
 				default:
 					System.ComponentModel.TypeConverter conv = System.ComponentModel.TypeDescriptor.GetConverter(typeof(VAL_T));
-					return conv == null ? default(VAL_T?) : (VAL_T)conv.ConvertFromString(str);
+					return conv == null ? default(VAL_T?) : (VAL_T)conv.ConvertFromInvariantString(str);
 				}
 			}
 			catch(Exception ex) {
@@ -288,14 +288,14 @@ namespace CyveLia.Datafeed {
 		}
 
 		public int CompareTo(RTFidField other) {
-			// Orders by Id, then by Value using culture-sensitive comparison. If other is null or
-			// either Value is empty, this instance is reported as greater.
+			// Orders by Id, then by Value using culture-sensitive comparison. If other is null,
+			// this instance is reported as greater.
 			if (ReferenceEquals(this, other)) { return 0; }
-			if (other == null || String.IsNullOrEmpty(other.Value) || String.IsNullOrEmpty(Value)) { return 1; }
+			if (other == null) { return 1; }
 			int result;
 			result = Id.CompareTo(other.Id);
 			if (result != 0) { return result; }
-			return Value.CompareTo(other.Value);
+			return String.Compare(Value, other.Value);
 		}
 
 		public bool IsEmpty {
