@@ -140,16 +140,19 @@ namespace CyveLia.Datafeed {
 					throw new ObjectDisposedException("RTField");
 				}
 				string str1 = value ?? "";
-				// Replaces the buffer from the constructor or an earlier set.
+				// Replaces the buffer from the constructor or an earlier set once native code has
+				// accepted the new one.
+				IntPtr newStr = System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(str1);
+
+				bool success = RT_Field_set_str(mImpl, newStr, str1.Length);
+				if (!success) {
+					System.Runtime.InteropServices.Marshal.FreeHGlobal(newStr);
+					throw new DatafeedException(ErrorCode.Unknown, "str.set", "Wrapper failure in RTField str set property");
+				}
 				if (wrappedStr != IntPtr.Zero) {
 					System.Runtime.InteropServices.Marshal.FreeHGlobal(wrappedStr);
 				}
-				wrappedStr = System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(str1);
-
-				bool success = RT_Field_set_str(mImpl, wrappedStr, str1.Length);
-				if (!success) {
-					throw new DatafeedException(ErrorCode.Unknown, "str.set", "Wrapper failure in RTField str set property");
-				}
+				wrappedStr = newStr;
 			}
 		}
 
@@ -189,7 +192,7 @@ namespace CyveLia.Datafeed {
 			IntPtr stringPtr;
 			int size;
 			// Unlike the integer conversions, this reads the text and parses it in managed code
-			// using the current culture.
+			// using the invariant culture.
 			bool success = RT_Field_str(mImpl, out stringPtr, out size);
 			if (!success) {
 				throw new DatafeedException(ErrorCode.Unknown, "ToDouble", "Wrapper failure in RTField ToDouble method");
@@ -197,7 +200,7 @@ namespace CyveLia.Datafeed {
 			double val = 0.0f;
 			if (size > 0 && stringPtr != IntPtr.Zero) {
 				try {
-					val = double.Parse(System.Runtime.InteropServices.Marshal.PtrToStringAnsi(stringPtr, size));
+					val = double.Parse(System.Runtime.InteropServices.Marshal.PtrToStringAnsi(stringPtr, size), System.Globalization.CultureInfo.InvariantCulture);
 				}
 				catch (Exception ex) {
 					// Unparsable text is logged at Debug and yields 0, the same result as an empty
