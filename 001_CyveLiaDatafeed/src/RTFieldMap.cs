@@ -1016,7 +1016,7 @@ namespace CyveLia.Datafeed
                 if (beforeFirstElement)
                 {
                     beforeFirstElement = false;
-                    return true;
+                    return (idx < count);
                 }
                 return (++idx < count);
             }
