@@ -1176,6 +1176,7 @@ namespace CyveLia.Datafeed
               this.current.Dispose();
             }
             RTMessage.RT_Message_field_iterator_delete(it);
+            it = IntPtr.Zero;
           }
 
           this.disposed = true;
@@ -1322,6 +1323,10 @@ namespace CyveLia.Datafeed
         }
 
         beforeFirstElement = true;
+        if (disposed)
+        {
+          GC.ReRegisterForFinalize(this);
+        }
         disposed = false;
         pastEnd = false;
       }
