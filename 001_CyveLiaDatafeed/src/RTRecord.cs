@@ -239,6 +239,7 @@ namespace CyveLia.Datafeed
                     }
                     if (it != System.IntPtr.Zero) {
                         RT_Record_field_iterator_delete(it);
+                        it = System.IntPtr.Zero;
                     }
                     disposed = true;
                 }
@@ -285,10 +286,18 @@ namespace CyveLia.Datafeed
                     throw new ObjectDisposedException("RTRecord.Enumerator");
                 }
 
-                // On the first call the iterator is already at begin, so this branch just
-                // allocates the holder for Current and reports success.
+                // On the first call the iterator is already at begin, so this branch only checks
+                // for an empty record, then allocates the holder for Current and reports success.
                 if (beforeFirstElement) {
                     beforeFirstElement = false;
+                    bool at_end;
+                    if (!RT_Record_field_iterator_is_end(it, rec.mImpl, out at_end)) {
+                        throw new DatafeedException(ErrorCode.Unknown, "MoveNext", "The wrapper encountered an error");
+                    }
+                    if (at_end) {
+                        pastEnd = true;
+                        return false;
+                    }
                     current = new RTFidField();
                     return true;
                 }
@@ -333,6 +342,7 @@ namespace CyveLia.Datafeed
                 }
                 if (it != System.IntPtr.Zero) {
                     RT_Record_field_iterator_delete(it);
+                    it = System.IntPtr.Zero;
                 }
 
                 // The native iterator cannot be rebuilt once the record's handle has been deleted.
@@ -347,6 +357,10 @@ namespace CyveLia.Datafeed
                 beforeFirstElement = true;
                 // Reset makes the enumerator usable again, including after a Dispose, because a
                 // fresh iterator has just been allocated.
+                if (disposed)
+                {
+                    GC.ReRegisterForFinalize(this);
+                }
                 disposed = false;
                 pastEnd = false;
             }
