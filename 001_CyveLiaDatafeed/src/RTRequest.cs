@@ -161,6 +161,8 @@ namespace CyveLia.Datafeed
             IntPtr service = Marshal.StringToHGlobalAnsi(svcName ?? "");
             IntPtr keyPtr = Marshal.StringToHGlobalAnsi(key ?? "");
             this.mImpl = RT_Request_new(service, keyPtr);
+            Marshal.FreeHGlobal(service);
+            Marshal.FreeHGlobal(keyPtr);
             if (this.mImpl == IntPtr.Zero)
             {
                 throw new DatafeedException(ErrorCode.Unknown, "RTRequest(\"\",\"\")", "Failed to create new RTRequest. Args: \"" + svcName + "\", \"" + key + "\"");
@@ -178,6 +180,8 @@ namespace CyveLia.Datafeed
             IntPtr service = Marshal.StringToHGlobalAnsi(svcName ?? "");
             IntPtr keyPtr = Marshal.StringToHGlobalAnsi(key ?? "");
             this.mImpl = RT_Request_new(service, keyPtr);
+            Marshal.FreeHGlobal(service);
+            Marshal.FreeHGlobal(keyPtr);
             if (this.mImpl == IntPtr.Zero)
             {
                 throw new DatafeedException(ErrorCode.Unknown, "RTRequest(\"\", \"\", bool)", $"Failed to create new RTRequest. Args: \"{svcName}\", \"{key}\", {snapshotOnly}");
@@ -200,6 +204,10 @@ namespace CyveLia.Datafeed
             IntPtr optionsPtr = Marshal.StringToHGlobalAnsi(options ?? "");
             IntPtr auth = Marshal.StringToHGlobalAnsi(authToken ?? "");
             this.mImpl = RT_Request_new_args(servicePtr, keyPtr, snapshotOnly, type, optionsPtr, auth);
+            Marshal.FreeHGlobal(servicePtr);
+            Marshal.FreeHGlobal(keyPtr);
+            Marshal.FreeHGlobal(optionsPtr);
+            Marshal.FreeHGlobal(auth);
             if (this.mImpl == IntPtr.Zero)
             {
                 throw new DatafeedException(ErrorCode.Unknown, "RTRequest(all args)", $"Failed to create new RTRequest. Args: \"{service}\", \"{key}\", {snapshotOnly}, {type}, \"{options}\", \"{authToken}\"");
