@@ -225,7 +225,7 @@ namespace CyveLia.Datafeed
 
                 if (ec != ErrorCode.NoError)
                 {
-                    throw new DatafeedException(ec, "ConnInfo.set", $"Failed to set conn info, connInfo: {value}");
+                    throw new DatafeedException(ec, "ConnInfo.set", "Failed to set conn info, connInfo: [excluded]");
                 }
             }
         }
@@ -247,7 +247,7 @@ namespace CyveLia.Datafeed
             Marshal.FreeHGlobal(hostPortUtf8Ptr);
             if (ec != ErrorCode.NoError)
             {
-                throw new DatafeedException(ec, "SetConnInfo", $"Failed to set conn info, hostPort: {hostPort} accessToken: {accessToken}");
+                throw new DatafeedException(ec, "SetConnInfo", $"Failed to set conn info, hostPort: {hostPort}");
             }
         }
 
@@ -317,7 +317,7 @@ namespace CyveLia.Datafeed
             {
                 throw new DatafeedException(ec, "SetConnInfo",
                                             $"Failed to set conn info,hostPort: {hostPort} userSerial: {userSerial} deviceId: {deviceId} " +
-                                            $"key: {key} counter: {counter} path: {path} forceInput: {forceInput} machineAccount: {machineAccount}");
+                                            $"path: {path} forceInput: {forceInput} machineAccount: {machineAccount}");
             }
         }
 
@@ -679,18 +679,25 @@ namespace CyveLia.Datafeed
 
             ErrorCode status;
             int tag;
-            // the closure will be declared on the RTSubscription class so pass IntPtr.Zero here
-            status = FDF_request(req.mImpl, msgCbWrapperPtr, IntPtr.Zero, out tag);
 
-            // The tag written by the library is the key that links native messages back to this
-            // subscription.
-            sub.Tag = tag;
-
+            // The request is made under the lock, so a message for the new tag waits in the
+            // wrapper until the subscription has been mapped.
             using (FDFLockGuard l = new FDFLockGuard())
             {
+                // the closure will be declared on the RTSubscription class so pass IntPtr.Zero here
+                status = FDF_request(req.mImpl, msgCbWrapperPtr, IntPtr.Zero, out tag);
+
+                // The tag written by the library is the key that links native messages back to this
+                // subscription.
+                sub.Tag = tag;
+
                 // Hashtable.Add throws ArgumentException if the tag is already mapped, so every
-                // native tag must be unique among the subscriptions still in the map.
-                FDF.subscriptions.Add(tag, sub);
+                // native tag must be unique among the subscriptions still in the map. A request
+                // that failed outright is not mapped.
+                if (status == ErrorCode.NoError || status == ErrorCode.NoServ || status == ErrorCode.NoConn)
+                {
+                    FDF.subscriptions.Add(tag, sub);
+                }
             }
 
             // Some error codes would still return a subscription, so maintain that behavior
@@ -820,7 +827,7 @@ namespace CyveLia.Datafeed
         ///<summary>
         ///<para>Retrieve an RTRecord of data for the given subscription.</para>
         ///</summary>
-        ///<exception cref="CyveLia.Datafeed.DatafeedException">Datafeed exception thrown when sub is null</exception>
+        ///<exception cref="CyveLia.Datafeed.DatafeedException">Datafeed exception thrown when sub is null or no longer valid</exception>
         public static RTRecord GetRecord(RTSubscription sub)
         {
             if (sub == null) 
@@ -831,7 +838,11 @@ namespace CyveLia.Datafeed
 
             // The library fills the native record behind r.mImpl with the data for sub's tag.
             RTRecord r = new RTRecord();
-            FDF_get_record(sub.Tag, r.mImpl);
+            ErrorCode ec = FDF_get_record(sub.Tag, r.mImpl);
+            if (ec != ErrorCode.NoError)
+            {
+                throw new DatafeedException(ec, "GetRecord", $"Failed to get record, sub: {sub}");
+            }
             return r;
             
         }
