@@ -300,7 +300,7 @@ namespace CyveLia.Datafeed
                         // Any other struct goes through its TypeDescriptor converter. A converter
                         // that cannot handle strings throws, and that ends as null.
                         var conv = TypeDescriptor.GetConverter(typeof(VAL_T));
-                        return conv == null ? default(VAL_T?) : ((VAL_T)conv.ConvertFromString(res));
+                        return conv == null ? default(VAL_T?) : ((VAL_T)conv.ConvertFromInvariantString(res));
                 }
             }
             catch (Exception ex)
@@ -409,11 +409,21 @@ namespace CyveLia.Datafeed
             {
                 return 0;
             }
-            // A null other, or an empty value on either side, always sorts this one after, even
-            // when both values are empty.
-            if (other == null || (string.IsNullOrEmpty(other.Value)) || string.IsNullOrEmpty(Value))
+            // A null other sorts this one after. An empty value sorts after a non-empty one, and
+            // two empty values are ordered by Id.
+            if (other == null)
             {
                 return 1;
+            }
+            bool thisEmpty = string.IsNullOrEmpty(Value);
+            bool otherEmpty = string.IsNullOrEmpty(other.Value);
+            if (thisEmpty || otherEmpty)
+            {
+                if (thisEmpty && otherEmpty)
+                {
+                    return Id.CompareTo(other.Id);
+                }
+                return thisEmpty ? 1 : -1;
             }
             int comparison = Id.CompareTo(other.Id);
             // Orders by Id first, then by culture-sensitive string comparison of the values.
