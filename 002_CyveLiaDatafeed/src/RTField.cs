@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Runtime.InteropServices;
 
 namespace CyveLia.Datafeed
@@ -184,18 +185,20 @@ namespace CyveLia.Datafeed
                     throw new ObjectDisposedException("RTField");
                 }
                 string str = value ?? "";
-                // The previous buffer is freed before the new one is allocated. If the native set
-                // fails, the new buffer is still tracked and freed on dispose.
+                // The previous buffer is freed once native code accepts the new one. If the native
+                // set fails, the new buffer is freed and the old one stays tracked.
+                IntPtr newStr = Marshal.StringToHGlobalAnsi(str);
+                if (!RT_Field_set_str(mImpl, newStr, str.Length))
+                {
+                    Marshal.FreeHGlobal(newStr);
+                    throw new DatafeedException(ErrorCode.Unknown, "str.set",
+                        "Wrapper failure in RTField str set property");
+                }
                 if (wrappedStr != IntPtr.Zero)
                 {
                     Marshal.FreeHGlobal(wrappedStr);
                 }
-                wrappedStr = Marshal.StringToHGlobalAnsi(str);
-                if (!RT_Field_set_str(mImpl, wrappedStr, str.Length))
-                {
-                    throw new DatafeedException(ErrorCode.Unknown, "str.set",
-                        "Wrapper failure in RTField str set property");
-                }
+                wrappedStr = newStr;
             }
         }
 
@@ -261,14 +264,15 @@ namespace CyveLia.Datafeed
                     "Wrapper failure in RTField ToDouble method");
             }
             // Unlike the other To* methods, this parses in managed code with double.Parse using
-            // the current culture. Empty or unparsable content returns 0.0 and is only logged, not
+            // the invariant culture. Empty or unparsable content returns 0.0 and is only logged, not
             // thrown.
             double doubleValue = 0.0;
             if (outSize > 0 && strptr != IntPtr.Zero)
             {
                 try
                 {
-                    doubleValue = double.Parse(Marshal.PtrToStringAnsi(strptr, outSize));
+                    doubleValue = double.Parse(Marshal.PtrToStringAnsi(strptr, outSize),
+                        CultureInfo.InvariantCulture);
                 }
                 catch (Exception ex)
                 {
