@@ -736,7 +736,7 @@ namespace CyveLia.Datafeed
 				if (beforeFirstElement)
 				{
 					beforeFirstElement = false;
-					return true;
+					return idx < count;
 				}
 				else {
 					return ++idx < count;
