@@ -70,8 +70,8 @@ namespace CyveLia.Datafeed.Diagnostics
         #region Less-than comparison
 
         /// <summary>
-        /// None of these operators check for null. Comparing with a null operand throws, and so
-        /// does "x == null", because the comparison reaches other.ticks_.
+        /// The ordering operators do not check for null. Comparing with a null operand throws,
+        /// because the comparison reaches ticks_. Only == and != accept null.
         /// </summary>
         public static bool operator <( TickValue t1, TickValue t2 )
         {
@@ -93,12 +93,16 @@ namespace CyveLia.Datafeed.Diagnostics
 
         public static bool operator ==( TickValue t1, TickValue t2 )
         {
+            if( object.ReferenceEquals( t1, null ) || object.ReferenceEquals( t2, null ) )
+            {
+                return object.ReferenceEquals( t1, t2 );
+            }
             return t1.ticks_ == t2.ticks_;
         }
 
         public static bool operator !=( TickValue t1, TickValue t2 )
         {
-            return t1.ticks_ != t2.ticks_;
+            return !( t1 == t2 );
         }
 
         /// <summary>
