@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Globalization;
 
 namespace CyveLia.Datafeed
 {
@@ -38,9 +39,9 @@ namespace CyveLia.Datafeed
 
       public override string ToString()
       {
-         // Value.Length throws when Value is null, which happens for a field that was never set.
+         // A field that was never set has a null Value, shown with size 0.
          return string.Format("{0}[{1}] Val = {2} Size = {3} Type = {4}",
-                              Name, (int)Id, Value, Value.Length, ValueType);
+                              Name, (int)Id, Value, Value == null ? 0 : Value.Length, ValueType);
       }
 
 #region IEquatable Members        
@@ -60,15 +61,20 @@ namespace CyveLia.Datafeed
          if (obj == (System.Object)this)
             return true;
 
-         // Only the exact type FidField is accepted, not subclasses. Any other non-null type
-         // throws instead of returning false.
+         // Only the exact type FidField is accepted, not subclasses. Any other non-null type is
+         // not equal.
          if (obj.GetType() == typeof(FidField))
          {
             FidField ff = obj as FidField;
             return this.Equals(ff);
          }
          else
-            throw new System.ArgumentNullException("obj is not a FidField");
+            return false;
+      }
+
+      public override int GetHashCode()
+      {
+         return m_fieldDef == null ? 0 : m_fieldDef.GetHashCode();
       }
 #endregion
 #region IComparable Members
@@ -76,10 +82,15 @@ namespace CyveLia.Datafeed
       {
          if ((System.Object)this == (System.Object)other)
             return 0;
-         // A missing or empty value on either side makes this instance rank greater, so the field
-         // being compared in is treated as the newer one.
-         if (other == null || string.IsNullOrEmpty(other.m_value) || string.IsNullOrEmpty(m_value)) // Can't compare, then new one always will be newer
+         // A null other ranks this instance greater. A missing or empty value sorts before a set
+         // one, and two such fields are ordered by their definitions.
+         if (other == null)
             return 1;
+         bool thisEmpty = string.IsNullOrEmpty(m_value);
+         if (thisEmpty != string.IsNullOrEmpty(other.m_value))
+            return thisEmpty ? -1 : 1;
+         if (thisEmpty)
+            return m_fieldDef.CompareTo(other.m_fieldDef);
 
          // Definitions are ordered first (by id, then type), so values are only compared within
          // the same field and type.
@@ -102,12 +113,12 @@ namespace CyveLia.Datafeed
                case RTFieldType.Character:
                   // The operands are parsed in swapped order and the comparison reversed back, so
                   // the sign still means this instance against other.
-                  decimal lhs = decimal.Parse(other.m_value);
-                  decimal rhs = decimal.Parse(m_value);
+                  decimal lhs = decimal.Parse(other.m_value, CultureInfo.InvariantCulture);
+                  decimal rhs = decimal.Parse(m_value, CultureInfo.InvariantCulture);
                   return rhs.CompareTo(lhs);
                case RTFieldType.String:
-                  double doubleVal = double.Parse(m_value);
-                  return doubleVal.CompareTo(double.Parse(other.m_value));
+                  double doubleVal = double.Parse(m_value, CultureInfo.InvariantCulture);
+                  return doubleVal.CompareTo(double.Parse(other.m_value, CultureInfo.InvariantCulture));
                default:
                   break;
             }
@@ -132,26 +143,31 @@ namespace CyveLia.Datafeed
 
       private bool is_equal_value(FidField ff)
       {
-         // Null on either side is never equal, even when both values are null. Empty strings reach
-         // the parsers below and throw.
+         // Null on either side is never equal, even when both values are null.
          if (ff == null || ff.m_value == null || m_value == null)
             return false;
          // Uses the same shifted-type mapping as CompareTo. Numeric values compare by parsed
-         // value, so "007" equals "7" for long-typed fields.
-         switch (m_fieldDef.Type - 3)
+         // value, so "007" equals "7" for long-typed fields. Like CompareTo, text that does not
+         // parse, such as an empty value, is compared as it stands.
+         try
          {
-            case RTFieldType.Reserved:
-            case RTFieldType.Decimal:
-            case (RTFieldType)6:
-               return long.Parse(m_value) == long.Parse(ff.m_value);
-            case RTFieldType.Character:
-               decimal rhs = decimal.Parse(ff.m_value);
-               return decimal.Parse(m_value) == rhs;
-            case RTFieldType.String:
-               return double.Parse(m_value) == double.Parse(ff.m_value);
-            default:
-               return this.m_value == ff.m_value;
+            switch (m_fieldDef.Type - 3)
+            {
+               case RTFieldType.Reserved:
+               case RTFieldType.Decimal:
+               case (RTFieldType)6:
+                  return long.Parse(m_value) == long.Parse(ff.m_value);
+               case RTFieldType.Character:
+                  decimal rhs = decimal.Parse(ff.m_value, CultureInfo.InvariantCulture);
+                  return decimal.Parse(m_value, CultureInfo.InvariantCulture) == rhs;
+               case RTFieldType.String:
+                  return double.Parse(m_value, CultureInfo.InvariantCulture) == double.Parse(ff.m_value, CultureInfo.InvariantCulture);
+            }
          }
+         catch (FormatException)
+         {
+         }
+         return this.m_value == ff.m_value;
       }
 
       public unsafe void SplitTimeField(int* hr, int* mn, int* sc, int* ms)
