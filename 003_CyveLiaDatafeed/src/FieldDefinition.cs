@@ -86,9 +86,8 @@ namespace CyveLia.Datafeed
             return true;
          }
 
-         // A direct cast, so a non-null argument of another type throws InvalidCastException. Only
-         // a null argument reaches the null check below.
-         FieldDefinition other = (FieldDefinition)obj;
+         // A safe cast, so a null argument or one of another type reaches the null check below.
+         FieldDefinition other = obj as FieldDefinition;
          if (other == null)
          {
             return false;
