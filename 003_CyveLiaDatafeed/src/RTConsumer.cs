@@ -116,7 +116,7 @@ namespace CyveLia.Datafeed
                             return;
                         }
                         throw new DatafeedException((ErrorCode)err,
-                            "RT_Consumer::set_connection_info", String.Format("Fail to set conn info: {0}", value));
+                            "RT_Consumer::set_connection_info", "Fail to set conn info");
                     }
                 }
                 finally
@@ -496,6 +496,7 @@ namespace CyveLia.Datafeed
                     DateTime currentDate = DateTime.Now;
                     Trace.WriteLineIf(RTLogger.TraceWarning, String.Format("[{1}] CyveLia::Datafeed::RTConsumer::Dispatch, {0}",
                         msg, currentDate.ToString(RTLogger.DateTimeFormat)));
+                    Interlocked.Exchange(ref m_dispatchMode, (int)DispatchMode.None);
                     throw new InvalidOperationException(msg);
                 }
                 try
@@ -622,6 +623,7 @@ namespace CyveLia.Datafeed
                 DateTime currentDate = DateTime.Now;
                 Trace.WriteLineIf(RTLogger.TraceWarning, String.Format("[{1}] CyveLia::Datafeed::RTConsumer::CheckDispatcherAvailability, {0}",
                     msg, currentDate.ToString(RTLogger.DateTimeFormat)));
+                Interlocked.Exchange(ref m_dispatchMode, (int)DispatchMode.None);
                 throw new InvalidOperationException(msg);
             }
         }
@@ -743,10 +745,12 @@ namespace CyveLia.Datafeed
             if (asyncOp != null)
             {
                 Debug.Assert(asyncOp.SynchronizationContext != null);
+                SynchronizationContext prevCtx = SynchronizationContext.Current;
                 try
                 {
                     // The operation's context is installed while posting, so the next operation is
-                    // created against the same SynchronizationContext. It is cleared in finally.
+                    // created against the same SynchronizationContext. The thread's own context is
+                    // restored in finally.
                     AsyncOperationManager.SynchronizationContext = asyncOp.SynchronizationContext;
                     argsUserState = asyncOp.UserSuppliedState;
                     asyncOp.PostOperationCompleted(m_onConnectCompletedDelegate, asyncArgs);
@@ -763,7 +767,7 @@ namespace CyveLia.Datafeed
                 }
                 finally
                 {
-                    AsyncOperationManager.SynchronizationContext = null;
+                    SynchronizationContext.SetSynchronizationContext(prevCtx);
                 }
             }
             else
@@ -1191,16 +1195,16 @@ namespace CyveLia.Datafeed
                     }
                     else
                     {
-                        // This is an exact type test. A bulk or member subscription passed as
-                        // object throws here rather than returning false.
-                        if (obj.GetType() == typeof(RTSubscription))
+                        // Any subscription, including a bulk or member subscription, is compared;
+                        // any other type is not equal.
+                        if (obj is RTSubscription)
                         {
                             other = obj as RTSubscription;
                             ret = this.Equals(other);
                         }
                         else
                         {
-                            throw new ArgumentNullException("object is not an RTConsumer::RTSubscription");
+                            ret = false;
                         }
                     }
                 }
@@ -1647,6 +1651,10 @@ namespace CyveLia.Datafeed
                 Monitor.Enter(m_locker);
                 try
                 {
+                    if (this.m_RTSubs == null)
+                    {
+                        return;
+                    }
                     bool rr = this.m_RTSubs.Remove(sub);
                     // When the last member leaves, the master cancels itself through its consumer
                     // and clears its own state.
@@ -1712,10 +1720,6 @@ namespace CyveLia.Datafeed
                                 "canceler");
                         }
 
-                        // The master is updated before this member clears itself. The master's
-                        // monitor is taken while this member's monitor is still held.
-                        this.m_MasterSub.RemoveMemberSub(this);
-
                         var tagnum = Tag;
                         Clear();
                         ret = tagnum;
@@ -1724,6 +1728,12 @@ namespace CyveLia.Datafeed
                 finally
                 {
                     Monitor.Exit(m_locker);
+                }
+                // This member clears itself before the master is updated. The master's
+                // monitor is taken only after this member's monitor is released.
+                if (ret > 0)
+                {
+                    this.m_MasterSub.RemoveMemberSub(this);
                 }
                 return ret;
             }
@@ -1809,7 +1819,10 @@ namespace CyveLia.Datafeed
             // A pure dispatch loop is run in its own thread to permit dispatching to be cancelled if needed.
             protected override void OnDoWork(DoWorkEventArgs e)
             {
-                System.Threading.Thread.CurrentThread.Name = "RTConsumer.Dispatch";
+                // A pool thread that already has a name throws when renamed, so only an unnamed
+                // thread is named.
+                if (System.Threading.Thread.CurrentThread.Name == null)
+                    System.Threading.Thread.CurrentThread.Name = "RTConsumer.Dispatch";
                 DateTime currentDate = DateTime.Now;
                 Trace.WriteLineIf(RTLogger.TraceVerbose, String.Format(
                     "[{0}] CyveLia::Datafeed::RTConsumer::DispatchWorker::OnDoWork Starting background dispatching on thread '{1}':{2}", System.Threading.Thread.CurrentThread.Name,
