@@ -287,6 +287,7 @@ namespace CyveLia.Datafeed
       {
          if (dupHandle_ == (void*)-1)
             throw new InvalidOperationException("stderr wasn't redirected");
+         bool handleOwnedByFd = logFileFd_ != -1;
 
          if(savedErrFd_ != -1)
          {
@@ -308,9 +309,10 @@ namespace CyveLia.Datafeed
          }
          try
          {
-            // The handle was already owned by logFileFd_ and closed with it, so any failure here
-            // is ignored. The state is always reset.
-            fire.Kernel32Wrapper.CloseHandle(RTLogger.dupHandle_);
+            // The handle is closed here only when no descriptor took ownership of it. Any failure
+            // here is ignored. The state is always reset.
+            if (!handleOwnedByFd)
+               fire.Kernel32Wrapper.CloseHandle(RTLogger.dupHandle_);
          }
          catch { }
          finally
