@@ -37,13 +37,14 @@ namespace msclr.interop
       private void clean_up()
       {
          // Disposes nodes in insertion order. Entries that aren't IDisposable are skipped, and the
-         // list is not cleared, so a second Dispose disposes every node again.
+         // list is cleared afterwards, so a second Dispose disposes nothing again.
          foreach (object pointer in _clean_up_list)
          {
             IDisposable disp = pointer as IDisposable;
             if (disp != null)
                disp.Dispose();
          }
+         _clean_up_list.Clear();
       }
 
       /// <summary>
@@ -81,12 +82,16 @@ namespace msclr.interop
       }
 
       /// <summary>
-      /// Frees the native array. It is reached from both Dispose and the finalizer, and _ptr is not
-      /// reset afterwards, so each extra call deletes the same pointer again.
+      /// Frees the native array. It is reached from both Dispose and the finalizer, and _ptr is
+      /// reset afterwards, so each extra call deletes nothing.
       /// </summary>
       private unsafe void destruct()
       {
-         NativeMethods.DeleteArray((void*)_ptr);
+         if (_ptr != null)
+         {
+            NativeMethods.DeleteArray((void*)_ptr);
+            _ptr = null;
+         }
       }
 
       [HandleProcessCorruptedStateExceptions]
@@ -130,6 +135,7 @@ namespace msclr.interop
          if (_ip != IntPtr.Zero)
          {
             Marshal.FreeHGlobal(_ip);
+            _ip = IntPtr.Zero;
          }
       }
 
@@ -174,6 +180,7 @@ namespace msclr.interop
          if (_ip != IntPtr.Zero)
          {
             Marshal.FreeBSTR(_ip);
+            _ip = IntPtr.Zero;
          }
       }
 
