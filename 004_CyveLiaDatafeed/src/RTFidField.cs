@@ -320,7 +320,7 @@ namespace CyveLia.Datafeed
 					default:
 						// Other value types use their TypeDescriptor converter. A parse failure is
 						// caught below and returns null.
-						return (TypeDescriptor.GetConverter(typeof(VAL_T)) == null) ? (VAL_T?) null : (VAL_T)TypeDescriptor.GetConverter(typeof(VAL_T)).ConvertFromString(fldstring);
+						return (TypeDescriptor.GetConverter(typeof(VAL_T)) == null) ? (VAL_T?) null : (VAL_T)TypeDescriptor.GetConverter(typeof(VAL_T)).ConvertFromInvariantString(fldstring);
 				}
 			}
 			catch (Exception e)
@@ -442,20 +442,30 @@ namespace CyveLia.Datafeed
 			{
 				return 0;
 			}
-			else if (other == null || string.IsNullOrEmpty(other.Value) || string.IsNullOrEmpty(this.Value))
+			else if (other == null)
 			{
-				// A null other, or an empty value on either side, always sorts this object after
-				// the other.
+				// A null other always sorts this object after the other.
 				return 1;
 			}
 			else
 			{
+				// A field with an empty value sorts after one with a value.
+				bool thisEmpty = string.IsNullOrEmpty(this.Value);
+				bool otherEmpty = string.IsNullOrEmpty(other.Value);
+				if (thisEmpty != otherEmpty)
+				{
+					return thisEmpty ? 1 : -1;
+				}
 				// Fields are ordered by Id first, then by a culture-sensitive comparison of their
 				// text values.
 				int ret = this.Id.CompareTo(other.Id);
 				if (ret != 0)
 				{
 					return ret;
+				}
+				if (thisEmpty)
+				{
+					return 0;
 				}
 
 				return this.Value.CompareTo(other.Value);
