@@ -1,5 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
+using System.Globalization;
 
 namespace CyveLia.Datafeed
 {
@@ -219,18 +220,20 @@ namespace CyveLia.Datafeed
 					throw new ObjectDisposedException("RTField");
 				}
 				string s = value ?? "";			// handle null strings
-				// The previous buffer is freed before a new one is allocated, so repeated sets
-				// hold only one buffer at a time.
+				// The previous buffer is freed once native code accepts the new one, so repeated
+				// sets hold only one buffer at a time.
+				IntPtr newStr = Marshal.StringToHGlobalAnsi(s);
+				if(!RT_Field_set_str(this.mImpl, newStr, s.Length))
+				{
+					Marshal.FreeHGlobal(newStr);
+					throw new DatafeedException(ErrorCode.Unknown, "str.set",
+						"Wrapper failure in RTField str set property");
+				}
 				if(this.wrappedStr != IntPtr.Zero)
 				{
 					Marshal.FreeHGlobal(this.wrappedStr);
 				}
-				this.wrappedStr = Marshal.StringToHGlobalAnsi(s);
-				if(!RT_Field_set_str(this.mImpl, this.wrappedStr, s.Length))
-				{
-					throw new DatafeedException(ErrorCode.Unknown, "str.set",
-						"Wrapper failure in RTField str set property");
-				}
+				this.wrappedStr = newStr;
 			}
 		}
 
@@ -288,7 +291,7 @@ namespace CyveLia.Datafeed
 				throw new DatafeedException(ErrorCode.Unknown, "ToDouble",
 					"Wrapper failure in RTField ToDouble method");
 			}
-			// Parsing happens on the managed side with double.Parse and the current culture. Empty
+			// Parsing happens on the managed side with double.Parse and the invariant culture. Empty
 			// or unparseable text is logged at Debug level and returns 0, so the method throws
 			// only when disposed or when the native read fails.
 			double ret = 0;
@@ -296,7 +299,7 @@ namespace CyveLia.Datafeed
 			{
 				try
 				{
-					ret = double.Parse(Marshal.PtrToStringAnsi(s, size));
+					ret = double.Parse(Marshal.PtrToStringAnsi(s, size), CultureInfo.InvariantCulture);
 				}
 				catch (Exception e)
 				{
