@@ -553,10 +553,12 @@ namespace CyveLia.Datafeed
 
                     if (namePtr == IntPtr.Zero)
                     {
-                        retVal = defaultIfNotFound;
+                        retVal = defaultIfNotFound ?? "";
                     }
-
-                    retVal = Marshal.PtrToStringAnsi(namePtr);
+                    else
+                    {
+                        retVal = Marshal.PtrToStringAnsi(namePtr);
+                    }
                 }
                 finally
                 {
@@ -972,7 +974,7 @@ namespace CyveLia.Datafeed
                 if (beforeFirstElement)
                 {
                     beforeFirstElement = false;
-                    return true;
+                    return (idx < count);
                 }
 
                 return ((++idx) < count);
