@@ -102,6 +102,7 @@ namespace CyveLia.Datafeed {
 			if ( !this.disposed ) {
 				if ( this.mImpl != IntPtr.Zero ) {
 					KeyCounter_delete(this.mImpl);
+					this.mImpl = IntPtr.Zero;
 				}
 				disposed = true;
 			}
