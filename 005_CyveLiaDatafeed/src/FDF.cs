@@ -361,7 +361,7 @@ namespace CyveLia.Datafeed
                 ErrorCode ec = FDF_set_connection_info_str(ptr_cs);
                 Marshal.FreeHGlobal(ptr_cs);
                 if(ec != ErrorCode.NoError)
-                    throw new DatafeedException(ec, "ConnInfo.set", "Failed to set conn info, connInfo: " + value);
+                    throw new DatafeedException(ec, "ConnInfo.set", "Failed to set conn info, connInfo: [excluded]");
             }
         }
 
@@ -682,8 +682,8 @@ namespace CyveLia.Datafeed
             // acquire lock
             using (new FDFLockGuard())
             {
-                // A message can arrive for a tag that was cancelled or cleared by Disconnect, or
-                // before Request has stored it; such messages are logged and dropped.
+                // A message can arrive for a tag that was cancelled or cleared by Disconnect; such
+                // messages are logged and dropped.
                 if (subscriptions == null || !subscriptions.ContainsKey(tag))
                 {
                     RTLogger.Log(LogLevel.Debug, "Message received for tag which has no associated FDF Subscription");
@@ -718,6 +718,7 @@ namespace CyveLia.Datafeed
             // create sub
             RTSubscription subInf = new RTSubscription(req, RTConsumer.GetDefault(), callback);
 
+            ErrorCode ec;
             //FDF_request
             using (new FDFLockGuard())
             {
@@ -731,18 +732,18 @@ namespace CyveLia.Datafeed
                 {
                     msgCbWrapper = new CyveLia.Datafeed.RTConsumer.OnMessageDelegate_C(OnMessageDelegateWrapper);
                 }
-            }
-            // The native request is made outside the lock; a message for the new tag that arrives
-            // before it is added below is dropped by OnMessageDelegateWrapper.
-            IntPtr callback_ptr = Marshal.GetFunctionPointerForDelegate(msgCbWrapper);
-            ErrorCode ec = FDF_request(req.mImpl, callback_ptr, IntPtr.Zero, out int tag);
-            // The tag is recorded and the subscription tracked before the error code is checked,
-            // so a request that is queued still receives its messages later.
-            subInf.Tag = tag;
-            using (new FDFLockGuard())
-            {
-                // add to sub tracker
-                subscriptions.Add(tag, subInf);
+                // The native request is made under the lock, so a message for the new tag waits in
+                // OnMessageDelegateWrapper until the tag has been added below.
+                IntPtr callback_ptr = Marshal.GetFunctionPointerForDelegate(msgCbWrapper);
+                ec = FDF_request(req.mImpl, callback_ptr, IntPtr.Zero, out int tag);
+                // The tag is recorded and the subscription tracked before the error code is checked,
+                // so a request that is queued still receives its messages later.
+                subInf.Tag = tag;
+                // add to sub tracker, unless the request failed outright
+                if (ec == ErrorCode.NoError || ec == ErrorCode.NoServ || ec == ErrorCode.NoConn)
+                {
+                    subscriptions.Add(tag, subInf);
+                }
             }
 
             // No service and no connection are not errors: the native side queues the request, so
@@ -757,8 +758,7 @@ namespace CyveLia.Datafeed
             }
             else if (ec != ErrorCode.NoError)
             {
-                // On any other error the subscription has already been added to the map and stays
-                // there.
+                // On any other error the subscription was not added to the map.
                 throw new DatafeedException(ec, "Request", $"Failed to make request, req: {req} callback: {callback}");
             }
             return subInf;
@@ -862,9 +862,12 @@ namespace CyveLia.Datafeed
                 throw new DatafeedException(ErrorCode.Inval, "GetRecord", "sub cannot be null", new ArgumentNullException(nameof(sub)));
             }
             RTRecord ret = new RTRecord();
-            // The native return code is ignored, so an unknown tag yields an empty record instead
-            // of an exception.
-            FDF_get_record(sub.Tag, ret.mImpl);
+            // A native error, such as an unknown tag, throws instead of returning an empty record.
+            ErrorCode ec = FDF_get_record(sub.Tag, ret.mImpl);
+            if (ec != ErrorCode.NoError)
+            {
+                throw new DatafeedException(ec, "GetRecord", $"Failed to get record, sub: {sub}");
+            }
             return ret;
         }
 
