@@ -503,7 +503,7 @@ namespace CyveLia.Datafeed
                 {
                     if (!RT_Consumer_set_connection_info_str(mImpl, val, out err))
                     {
-                        throw new DatafeedException(ErrorCode.Unknown, "SetConnInfo", "Wrapper exception for SetConnInfo: value: " + value);
+                        throw new DatafeedException(ErrorCode.Unknown, "SetConnInfo", "Wrapper exception for SetConnInfo: value: [excluded]");
                     }
                 }
                 finally
@@ -515,7 +515,7 @@ namespace CyveLia.Datafeed
                 // released on every path, including both throw paths.
                 if (err != ErrorCode.NoError)
                 {
-                    throw new DatafeedException(err, "ConnInfo.set", "Failed to set conn info: " + value);
+                    throw new DatafeedException(err, "ConnInfo.set", "Failed to set conn info: [excluded]");
                 }
 
             }
@@ -1431,17 +1431,21 @@ namespace CyveLia.Datafeed
                 }
             }
             IntPtr wrapper_fxn = Marshal.GetFunctionPointerForDelegate(onMsg);
-            bool success = RT_Consumer_request(mImpl, req.mImpl, wrapper_fxn, IntPtr.Zero, out int tag, out ErrorCode err);
-            if (!success)
-            {
-                throw new DatafeedException(ErrorCode.Unknown, "Request", $"The wrapper encountered an error, req: {req} callback: {callback}");
-            }
-            // The tag exists only after the native call returns. Messages for it are routed only
-            // once the Add below has run under the lock.
-            sub.Tag = tag;
+            ErrorCode err;
+            // The native call and the Add run under one lock, so a message for the new tag waits
+            // until it can be routed.
             using (new ConsumerLockGuard(this))
             {
-                subscriptions.Add(tag, sub);
+                bool success = RT_Consumer_request(mImpl, req.mImpl, wrapper_fxn, IntPtr.Zero, out int tag, out err);
+                if (!success)
+                {
+                    throw new DatafeedException(ErrorCode.Unknown, "Request", $"The wrapper encountered an error, req: {req} callback: {callback}");
+                }
+                sub.Tag = tag;
+                if (err == ErrorCode.NoError || err == ErrorCode.NoServ || err == ErrorCode.NoConn)
+                {
+                    subscriptions.Add(tag, sub);
+                }
             }
             // NoServ and NoConn do not throw. The library has queued the request, so the
             // subscription is kept in the table and returned, with a warning logged. Any other
