@@ -273,7 +273,7 @@ namespace CyveLia.Datafeed
 					{
 						System.ComponentModel.TypeConverter convert = System.ComponentModel.TypeDescriptor.GetConverter(typeof(VAL_T));
                         return convert == null ? default(VAL_T?)
-                            : (VAL_T?)convert.ConvertFromString(fieldStr);
+                            : (VAL_T?)convert.ConvertFromInvariantString(fieldStr);
 					}
 				}
 			}
@@ -363,12 +363,12 @@ namespace CyveLia.Datafeed
 			// reflexive comparison check
 			if (other == this)
 				return 0;
-			// if other is null or it is empty, this field is "greater"
+			// if other is null or it is empty, this field is "greater", unless both are empty
             if (other == null || string.IsNullOrEmpty(other.Value))
-				return 1;
+				return (other != null && string.IsNullOrEmpty(Value)) ? 0 : 1;
 			// we don't want empty fids, as it messes up comparisons
 			if (string.IsNullOrEmpty(Value))
-				return 1;
+				return -1;
 			// Both sides have non-empty text at this point. Order is by Id first and then by text,
 			// using the current culture's string comparison.
 			int idComp = Id.CompareTo(other.Id);
