@@ -164,18 +164,20 @@ namespace CyveLia.Datafeed
 				}
 				// set value to "", if val is null
 				string val = value ?? "";
-				// First delete the old memory allocated in marshalling, if it was allocated
+				// marshal the string
+				IntPtr newStr = Marshal.StringToHGlobalAnsi(val);
+				// If this fails, the new buffer is freed and the old one stays in wrappedStr.
+				if (!RT_Field_set_str(mImpl, newStr, val.Length))
+				{
+					Marshal.FreeHGlobal(newStr);
+					throw new DatafeedException(ErrorCode.Unknown, "str.set", "Wrapper failure in RTField str set property");
+				}
+				// Then delete the old memory allocated in marshalling, if it was allocated
 				if (wrappedStr != IntPtr.Zero)
 				{
 					Marshal.FreeHGlobal(wrappedStr);
 				}
-				// marshal the string
-				wrappedStr = Marshal.StringToHGlobalAnsi(val);
-				// If this fails, the new buffer stays in wrappedStr and Dispose frees it.
-				if (!RT_Field_set_str(mImpl, wrappedStr, val.Length))
-				{
-					throw new DatafeedException(ErrorCode.Unknown, "str.set", "Wrapper failure in RTField str set property");
-				}
+				wrappedStr = newStr;
 			}
 		}
 		#endregion
@@ -233,7 +235,7 @@ namespace CyveLia.Datafeed
 			{
 				throw new DatafeedException(ErrorCode.Unknown, "ToDouble", "Wrapper failure in RTField ToDouble method");
 			}
-			// Unlike the other converters, this parses the managed text with the current culture.
+			// Unlike the other converters, this parses the managed text with the invariant culture.
 			// Text that does not parse gives 0 instead of an exception, so Get<Double> returns 0
 			// rather than null for it.
 			Double retVal = 0;
@@ -241,7 +243,7 @@ namespace CyveLia.Datafeed
 			{
 				try
 				{
-					retVal = Double.Parse(Marshal.PtrToStringAnsi(strRep, size));
+					retVal = Double.Parse(Marshal.PtrToStringAnsi(strRep, size), System.Globalization.CultureInfo.InvariantCulture);
 				}
 				catch (Exception e)
 				{
