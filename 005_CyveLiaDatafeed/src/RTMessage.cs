@@ -1339,6 +1339,7 @@ namespace CyveLia.Datafeed
                         // Freed here only. The field pointer was released first, because it was
                         // filled from this iterator.
                         RT_Message_field_iterator_delete(it);
+                        it = IntPtr.Zero;
                     }
 
                     this.disposed = true;
@@ -1550,6 +1551,10 @@ namespace CyveLia.Datafeed
                 this.beforeFirstElement = true;
                 // Clearing disposed lets a disposed enumerator become usable again after Reset,
                 // since a new native iterator now exists.
+                if (this.disposed)
+                {
+                    GC.ReRegisterForFinalize(this);
+                }
                 this.disposed = false;
                 this.pastEnd = false;
             }
