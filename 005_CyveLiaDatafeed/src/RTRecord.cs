@@ -664,6 +664,7 @@ namespace CyveLia.Datafeed
                     if (it != IntPtr.Zero)
                     {
                         RT_Record_field_iterator_delete(it);
+                        it = IntPtr.Zero;
                     }
                     disposed = true;
                 }
@@ -712,11 +713,21 @@ namespace CyveLia.Datafeed
                 {
                     throw new ObjectDisposedException("RTRecord.Enumerator"); 
                 }
-                // The first call only leaves the before-first state. RT_Record_begin has already
-                // placed the iterator on the first field, so the iterator is not advanced here.
+                // The first call leaves the before-first state and tests for an empty record.
+                // RT_Record_begin has already placed the iterator on the first field, so the
+                // iterator is not advanced here.
                 if (beforeFirstElement)
                 {
                     beforeFirstElement = false;
+                    if (!RT_Record_field_iterator_is_end(it, rec.mImpl, out bool first_end))
+                    {
+                        throw new DatafeedException(ErrorCode.Unknown, "MoveNext", "The wrapper encountered an error"); 
+                    }
+                    if (first_end)
+                    {
+                        pastEnd = true;
+                        return false;
+                    }
                     current = new RTFidField();
                     return true;
                 }
@@ -763,6 +774,7 @@ namespace CyveLia.Datafeed
                 if (it != IntPtr.Zero)
                 {
                     RT_Record_field_iterator_delete(it);
+                    it = IntPtr.Zero;
                 }
                 if (rec.disposed)
                 {
@@ -778,6 +790,10 @@ namespace CyveLia.Datafeed
                 beforeFirstElement = true;
                 // Clearing disposed here lets a reset enumerator be used again after the flags are
                 // restored.
+                if (disposed)
+                {
+                    GC.ReRegisterForFinalize(this);
+                }
                 disposed = false;
                 pastEnd = false;
             }
