@@ -15,7 +15,7 @@ namespace CyveLia.Datafeed
 
         
         [DllImport("fdsrtc_vc141_x86_win32d", EntryPoint = "FDF_get_property")]
-        [return: MarshalAs(UnmanagedType.U8)]
+        [return: MarshalAs(UnmanagedType.U4)]
         static extern UInt32 FDF_get_property(IntPtr name, IntPtr dest, IntPtr def_val);
         /// <summary>
         /// Returns the value of the consumer property specified by `name`.
@@ -160,7 +160,7 @@ namespace CyveLia.Datafeed
                 {
                     throw new DatafeedException(err, 
                         nameof(ConnInfo) + ".set",
-                        "Failed to set conn info, connInfo: " + value);
+                        "Failed to set conn info, connInfo: [excluded]");
                 }
             }
         }
@@ -600,17 +600,20 @@ namespace CyveLia.Datafeed
             }
             IntPtr wrapperCbHandle = Marshal.GetFunctionPointerForDelegate(msgCbWrapper);
             int subId;
-            // The native call runs outside the wrapper's lock. The subscription table is updated
-            // afterwards under a separate lock, so a message for subId can arrive before the Add
-            // below and is then dropped as an unknown tag.
-            ErrorCode success = FDF_request(req.mImpl, wrapperCbHandle, IntPtr.Zero, out subId);    
-            wrapper.Tag = subId;
+            ErrorCode success;
+            // The native call and the table update run under one lock, so a message for subId
+            // cannot be looked up before the Add below.
             using (new FDFLockGuard())
             {
-                // The subscription is stored even when the request fails. NoServ and NoConn mean
-                // the request was queued and will still deliver under this tag. Hashtable.Add
-                // throws if subId is already present.
-                subscriptions.Add(subId, wrapper);
+                success = FDF_request(req.mImpl, wrapperCbHandle, IntPtr.Zero, out subId);
+                wrapper.Tag = subId;
+                // The subscription is stored when the request succeeds or is queued. NoServ and
+                // NoConn mean the request will still deliver under this tag. Hashtable.Add throws
+                // if subId is already present.
+                if (success == ErrorCode.NoError || success == ErrorCode.NoServ || success == ErrorCode.NoConn)
+                {
+                    subscriptions.Add(subId, wrapper);
+                }
             }
             
             // NoServ and NoConn are not treated as failures. The request stays queued natively, so
@@ -775,9 +778,12 @@ namespace CyveLia.Datafeed
             }
 
             RTRecord record = new RTRecord();
-            // The result of FDF_get_record is ignored. The record is returned whether or not
-            // native code filled it.
-            FDF_get_record(sub.Tag, record.mImpl);
+            // A native error from FDF_get_record throws instead of returning an unfilled record.
+            ErrorCode ec = FDF_get_record(sub.Tag, record.mImpl);
+            if (ec != ErrorCode.NoError)
+            {
+                throw new DatafeedException(ec, nameof(GetRecord), $"Failed to get record, sub: {sub}");
+            }
             return record;
         }
 
@@ -1096,7 +1102,7 @@ namespace CyveLia.Datafeed
         [return: MarshalAs(UnmanagedType.U4)] static extern UInt32 FDF_get_high_water_mark();
         
         [DllImport("fdsrtc_vc141_x86_win32d", EntryPoint = "FDF_message_queue_size")]
-        [return: MarshalAs(UnmanagedType.U8)] static extern UInt32 FDF_message_queue_size();
+        [return: MarshalAs(UnmanagedType.U4)] static extern UInt32 FDF_message_queue_size();
         /// <summary>
         /// The number of messages queued
         /// </summary>
