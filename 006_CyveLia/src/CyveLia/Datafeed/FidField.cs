@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 
 namespace CyveLia.Datafeed
 {
@@ -61,7 +62,7 @@ namespace CyveLia.Datafeed
         public override string ToString()
         {
             return String.Format("{0}[{1}] Val = {2} Size = {3} Type = {4}",
-                Name, ((int)Id), Value, ((String)Value).Length, ValueType);
+                Name, ((int)Id), Value, Value == null ? 0 : ((String)Value).Length, ValueType);
         }
 
         public virtual bool Equals(FidField other)
@@ -84,8 +85,13 @@ namespace CyveLia.Datafeed
             if (obj.GetType() == typeof(FidField)) 
                 return Equals(obj as FidField);
 
-            // Objects of any other type, including subclasses, throw instead of returning false.
-            throw new ArgumentNullException("obj is not a FidField");
+            // Objects of any other type, including subclasses, are not equal.
+            return false;
+        }
+
+        public override int GetHashCode()
+        {
+            return m_fieldDef == null ? 0 : m_fieldDef.GetHashCode();
         }
 
         
@@ -93,11 +99,17 @@ namespace CyveLia.Datafeed
         {
             if (this == other)
                 return 0;
-            // If either value is null or empty the result is 1 on both sides, so such fields never
-            // sort consistently.
-            if (other == null || String.IsNullOrEmpty(other.m_value as String) ||
-                String.IsNullOrEmpty(m_value as String))
+            // A null other sorts first; fields with a null or empty value sort before the rest.
+            if (other == null)
                 return 1;
+            bool thisEmpty = String.IsNullOrEmpty(m_value as String);
+            bool otherEmpty = String.IsNullOrEmpty(other.m_value as String);
+            if (thisEmpty || otherEmpty)
+            {
+                if (thisEmpty && otherEmpty)
+                    return m_fieldDef.CompareTo(other.m_fieldDef);
+                return thisEmpty ? -1 : 1;
+            }
 
             int cmp = m_fieldDef.CompareTo(other.m_fieldDef);
             if (cmp != 0) return cmp;
@@ -117,14 +129,14 @@ namespace CyveLia.Datafeed
                         }
                     case RTFieldType.Price:
                         {
-                            decimal v2 = decimal.Parse((String)other.m_value);
-                            decimal v1 = decimal.Parse((String)m_value);
+                            decimal v2 = decimal.Parse((String)other.m_value, CultureInfo.InvariantCulture);
+                            decimal v1 = decimal.Parse((String)m_value, CultureInfo.InvariantCulture);
                             return v1.CompareTo(v2);
                         }
                     case RTFieldType.Character:
                         {
-                            double v1 = double.Parse((String)m_value);
-                            return v1.CompareTo(double.Parse((String)other.m_value));
+                            double v1 = double.Parse((String)m_value, CultureInfo.InvariantCulture);
+                            return v1.CompareTo(double.Parse((String)other.m_value, CultureInfo.InvariantCulture));
                         }
                 }
             }
@@ -147,23 +159,29 @@ namespace CyveLia.Datafeed
             if (ff == null || ff.m_value == null || m_value == null)
                 return false;
 
-            // Unlike CompareTo, parse failures here are not caught and throw to the caller.
-            switch (m_fieldDef.ValueType)
+            // Like CompareTo, a parse failure falls back to string comparison.
+            try
             {
-                case RTFieldType.Decimal:
-                case RTFieldType.Reserved:
-                case RTFieldType.Deprecated2:
-                    return long.Parse((String)m_value) == long.Parse((String)ff.m_value);
+                switch (m_fieldDef.ValueType)
+                {
+                    case RTFieldType.Decimal:
+                    case RTFieldType.Reserved:
+                    case RTFieldType.Deprecated2:
+                        return long.Parse((String)m_value) == long.Parse((String)ff.m_value);
 
-                case RTFieldType.Price:
-                    {
-                        decimal v2 = decimal.Parse((String)ff.m_value);
-                        return decimal.Parse((String)m_value) == v2;
-                    }
-                case RTFieldType.Character:
-                    return double.Parse((String)m_value) == double.Parse((String)ff.m_value);
-                default:
-                    break;
+                    case RTFieldType.Price:
+                        {
+                            decimal v2 = decimal.Parse((String)ff.m_value, CultureInfo.InvariantCulture);
+                            return decimal.Parse((String)m_value, CultureInfo.InvariantCulture) == v2;
+                        }
+                    case RTFieldType.Character:
+                        return double.Parse((String)m_value, CultureInfo.InvariantCulture) == double.Parse((String)ff.m_value, CultureInfo.InvariantCulture);
+                    default:
+                        break;
+                }
+            }
+            catch (Exception)
+            {
             }
             return (String)m_value == (String)ff.m_value;
         }
