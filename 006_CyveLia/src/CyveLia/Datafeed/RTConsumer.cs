@@ -272,14 +272,14 @@ namespace CyveLia.Datafeed
                 {
                     return false;
                 }
-                // Exact type match: a bulk or member subscription passed as object falls through
-                // to the throw below rather than returning false.
-                if (obj.GetType() == typeof(RTSubscription))
+                // Any subscription, including a bulk or member subscription, is compared; any
+                // other type returns false.
+                if (obj is RTSubscription)
                 {
                     RTSubscription subObj = obj as RTSubscription;
                     return Equals(subObj);
                 }
-                throw new ArgumentNullException("object is not an RTConsumer::RTSubscription");
+                return false;
             }
 
             /// <summary>
@@ -811,6 +811,7 @@ namespace CyveLia.Datafeed
             /// <returns>the tag of the subscription</returns>
             internal override int Cancel(RTConsumer canceler)
             {
+                Monitor.Enter(m_MasterSub.m_locker);
                 Monitor.Enter(m_locker); //wait for lock
                 try
                 {
@@ -824,9 +825,8 @@ namespace CyveLia.Datafeed
                         throw new ArgumentException("Wrong Consumer param, hast to be: " +
                             Consumer.ToString(), "canceler");
                     }
-                    // Takes the master's lock while this member's lock is held; the master's
-                    // Cancel takes locks in the opposite order only through Clear, which does not
-                    // lock the master again.
+                    // The master's lock was taken before this member's lock, the same order the
+                    // master's Cancel uses when it clears its members.
                     m_MasterSub.RemoveMemberSub(this);
                     int rv = Tag;
                     Clear();
@@ -836,6 +836,7 @@ namespace CyveLia.Datafeed
                 finally
                 {
                     Monitor.Exit(m_locker); //release lock
+                    Monitor.Exit(m_MasterSub.m_locker);
                 }
             }
         } // RTBulkMemberSubscription class
@@ -966,9 +967,10 @@ namespace CyveLia.Datafeed
 
             protected override void OnDoWork(DoWorkEventArgs e)
             {
-                // Setting Name on a pool thread that already has a name throws, which would stop
-                // the loop before it starts.
-                Thread.CurrentThread.Name = "RTConsumer.Dispatch";
+                // Setting Name on a pool thread that already has a name throws, so it is set only
+                // on an unnamed thread.
+                if (Thread.CurrentThread.Name == null)
+                    Thread.CurrentThread.Name = "RTConsumer.Dispatch";
                 Trace.WriteLineIf(RTLogger.TraceVerbose,
                     string.Format(@"[{0}] CyveLia::Datafeed::RTConsumer::DispatchWorker::OnDoWork Starting background dispatching on thread '{1}':{2}",
                     Thread.CurrentThread.Name, Thread.CurrentThread.ManagedThreadId,
@@ -1214,7 +1216,7 @@ namespace CyveLia.Datafeed
                             // A nonzero native result is turned into a DatafeedException carrying
                             // the same code.
                             if (res != 0)
-                                throw new DatafeedException((ErrorCode)res, "RT_Consumer::set_connection_info", string.Format("Fail to set conn info: {0}", value));
+                                throw new DatafeedException((ErrorCode)res, "RT_Consumer::set_connection_info", "Fail to set conn info");
                         }
                         GC.KeepAlive(this);
                     }
@@ -1801,8 +1803,8 @@ namespace CyveLia.Datafeed
                         string.Format("Dispatching is already started on thread: {0}, dispatch mode: {1}",
                         m_dispatchWorker.ToString(), currentDispatchMode));
                 }
-                // Reached only after this call has claimed the mode, so a busy worker here throws
-                // while the mode stays Synchronous.
+                // Reached only after this call has claimed the mode, so a busy worker here
+                // releases the mode again before throwing.
                 if (m_dispatchWorker.IsBusy)
                 {
                     Debug.Assert(Interlocked.Read(ref m_dispatchMode) == (long)DispatchMode.Asynchronous);
@@ -1811,6 +1813,7 @@ namespace CyveLia.Datafeed
                     Trace.WriteLineIf(RTLogger.TraceWarning,
                                     string.Format(@"[{1}] CyveLia::Datafeed::RTConsumer::Dispatch, {0}",
                                     exceptStr, DateTime.Now.ToString(RTLogger.DateTimeFormat)));
+                    Interlocked.Exchange(ref m_dispatchMode, (long)DispatchMode.None);
                     throw new InvalidOperationException(exceptStr);
                 }
                 try
@@ -2027,6 +2030,7 @@ namespace CyveLia.Datafeed
                                     string.Format(@"[{1}] CyveLia::Datafeed::RTConsumer::CheckDispatcherAvailability, {0}",
                                     exceptStr,
                                     DateTime.Now.ToString(RTLogger.DateTimeFormat)));
+                Interlocked.Exchange(ref m_dispatchMode, (long)DispatchMode.None);
                 throw new InvalidOperationException(exceptStr);
             }
             GC.KeepAlive(this);
@@ -2137,6 +2141,7 @@ namespace CyveLia.Datafeed
             if (asyncOp != null)
             {
                 Debug.Assert(asyncOp.SynchronizationContext != null);
+                SynchronizationContext prevCtx = SynchronizationContext.Current;
                 try
                 {
                     // Set the SynchronizationContext to be that of the
@@ -2163,7 +2168,8 @@ namespace CyveLia.Datafeed
                 }
                 finally
                 {
-                    AsyncOperationManager.SynchronizationContext = null;
+                    // The thread's own context is restored.
+                    SynchronizationContext.SetSynchronizationContext(prevCtx);
                 }
             }
             else
