@@ -7,6 +7,7 @@
 
 using System;
 using System.Diagnostics;
+using System.Globalization;
 using System.Runtime.InteropServices;            // for interop interaction
 
 namespace CyveLia.Datafeed {
@@ -97,17 +98,19 @@ internal class RTField: IDisposable, IEquatable<RTField> {
                 throw new ObjectDisposedException("RTField");
             }
 
-            // free the allocated HGlobal first so that it doesn't leak
             string str = value ?? "";
+            // make this a managed RTField from ANSI string, to be passed into the C++ layer
+            IntPtr newStr = Marshal.StringToHGlobalAnsi(str);
+            // it's already ANSI compatible because of the above statement. Set it as the current value.
+            if (!RT_Field_set_str(mImpl, newStr, str.Length)) {
+                Marshal.FreeHGlobal(newStr);
+                throw new DatafeedException(ErrorCode.Unknown, "str.set", "Wrapper failure in RTField str set property");
+            }
+            // free the previous HGlobal once the new one is set, so that it doesn't leak
             if (wrappedStr != IntPtr.Zero) {
                 Marshal.FreeHGlobal(wrappedStr);
             }
-            // make this a managed RTField from ANSI string, to be passed into the C++ layer
-            wrappedStr = Marshal.StringToHGlobalAnsi(str);
-            // it's already ANSI compatible because of the above statement. Set it as the current value.
-            if (!RT_Field_set_str(mImpl, wrappedStr, str.Length)) {
-                throw new DatafeedException(ErrorCode.Unknown, "str.set", "Wrapper failure in RTField str set property");
-            }
+            wrappedStr = newStr;
 
         }
     }
@@ -159,8 +162,8 @@ internal class RTField: IDisposable, IEquatable<RTField> {
         double tempdouble = 0.0;
         if (tempsize > 0 && temp != IntPtr.Zero) {
             try {
-                // Double.Parse follows the current culture's number format.
-                tempdouble = Double.Parse(Marshal.PtrToStringAnsi(temp, tempsize));
+                // Double.Parse uses the invariant culture's number format.
+                tempdouble = Double.Parse(Marshal.PtrToStringAnsi(temp, tempsize), CultureInfo.InvariantCulture);
             } catch (Exception e) {
                 const string METHOD_NAME = "Exception while parsing RTField to double: ";
                 RTLogger.Log(LogLevel.Debug, METHOD_NAME + e.Message);
