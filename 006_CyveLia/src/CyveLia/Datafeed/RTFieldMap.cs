@@ -454,7 +454,7 @@ namespace CyveLia.Datafeed {
 					if (!RT_FieldMap_get_name_or_default(sFldMap.mImpl, fieldId, default_if_not_found, out fname))
 						throw new DatafeedException(ErrorCode.Unknown, "GetFieldName", string.Format("The wrapper encountered an error. Args: {0}, \"{1}\"", fieldId, defaultIfNotFound));
 
-					retVal = (fname == IntPtr.Zero) ? defaultIfNotFound : Marshal.PtrToStringAnsi(fname);
+					retVal = (fname == IntPtr.Zero) ? (defaultIfNotFound ?? "") : Marshal.PtrToStringAnsi(fname);
 				}
 				finally
 				{
@@ -832,7 +832,7 @@ namespace CyveLia.Datafeed {
 				if (beforeFirstElement)
 				{
 					beforeFirstElement = false;
-					return true;
+					return idx < count;
 				}
 				return (++idx < count);
 			}
