@@ -18,9 +18,12 @@ namespace msclr.interop
 
         private void release()
         {
-            // Not reset after freeing, so disposing twice frees the BSTR twice.
+            // Reset after freeing, so a second dispose does nothing.
             if (_ip != IntPtr.Zero)
+            {
                 Marshal.FreeBSTR(_ip);
+                _ip = IntPtr.Zero;
+            }
         }
 
         ~BstrStringHandle()
