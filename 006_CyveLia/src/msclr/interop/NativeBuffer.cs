@@ -7,12 +7,16 @@ namespace msclr.interop
         private unsafe sbyte* _ptr;
 
         /// <summary>
-        /// The buffer is deleted on both Dispose and finalization; the pointer is not cleared
+        /// The buffer is deleted on both Dispose and finalization; the pointer is cleared
         /// afterwards.
         /// </summary>
         private unsafe void release()
         {
-            NativeMethods.Delete((void*)_ptr);
+            if (_ptr != null)
+            {
+                NativeMethods.Delete((void*)_ptr);
+                _ptr = null;
+            }
         }
 
         ~NativeBuffer()
