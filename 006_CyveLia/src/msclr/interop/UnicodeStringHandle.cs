@@ -19,9 +19,12 @@ namespace msclr.interop
 
         private void release()
         {
-            // Not reset to zero after freeing, so a second Dispose would free it again.
+            // Reset to zero after freeing, so a second Dispose does nothing.
             if (_ip != IntPtr.Zero)
+            {
                 Marshal.FreeHGlobal(_ip);
+                _ip = IntPtr.Zero;
+            }
         }
 
         ~UnicodeStringHandle()
