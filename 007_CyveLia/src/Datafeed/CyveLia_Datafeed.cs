@@ -6,6 +6,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Threading;
 using Microsoft.Win32.SafeHandles;
@@ -83,9 +84,8 @@ namespace CyveLia.Datafeed
             if (this == obj)
                 return true;
 
-            // A direct cast throws InvalidCastException for a non-FieldDefinition object instead
-            // of returning false; a null obj reaches the null check and yields false.
-            FieldDefinition other = (FieldDefinition)obj;
+            // A non-FieldDefinition object or a null obj yields null and then false.
+            FieldDefinition other = obj as FieldDefinition;
             if (other == null)
                 return false;
 
@@ -524,12 +524,11 @@ namespace CyveLia.Datafeed
         {
             if (other == null)
                 return false;
-            // The definitions are compared with ==, which is reference equality here, so equal but
-            // separate definitions never match.
+            // The definitions are compared by value through FieldDefinition.Equals.
             if (other == this)
                 return true;
             else
-                return (m_fieldDef == other.m_fieldDef) && is_equal_value(other);
+                return object.Equals(m_fieldDef, other.m_fieldDef) && is_equal_value(other);
         }
 
         //--------------------------------------------
@@ -542,12 +541,16 @@ namespace CyveLia.Datafeed
             if (obj == this)
                 return true;
 
-            // Only the exact FidField type is accepted; a subclass or any other type throws
-            // instead of returning false.
+            // Only the exact FidField type is accepted; a subclass or any other type yields false.
             if (obj.GetType() == typeof(FidField))
                 return Equals(obj as FidField);
             else
-                throw new ArgumentNullException("obj is not a FidField");
+                return false;
+        }
+
+        public override int GetHashCode()
+        {
+            return m_fieldDef == null ? 0 : m_fieldDef.GetHashCode();
         }
 
         // type safety isn't implemented, so it's your problem to handle the types
@@ -556,10 +559,11 @@ namespace CyveLia.Datafeed
             if (this == other)
                 return 0;
 
-            // Null or empty values on either side give 1, so the result is not antisymmetric for
-            // such values.
-            if (other == null || string.IsNullOrEmpty(other.Value) || string.IsNullOrEmpty(this.Value))
+            // A null other gives 1; empty values sort before non-empty ones and equal each other.
+            if (other == null)
                 return 1;
+            if (string.IsNullOrEmpty(other.Value) || string.IsNullOrEmpty(this.Value))
+                return string.IsNullOrEmpty(other.Value).CompareTo(string.IsNullOrEmpty(this.Value));
 
             int cmp = this.m_fieldDef.CompareTo(other.m_fieldDef);
             if (cmp != 0)
@@ -583,15 +587,15 @@ namespace CyveLia.Datafeed
                     {
                         // The right-hand value is parsed first, so its parse error is the one
                         // reported when both are bad.
-                        decimal r = decimal.Parse(other.m_value);
-                        decimal l = decimal.Parse(this.Value);
+                        decimal r = decimal.Parse(other.m_value, CultureInfo.InvariantCulture);
+                        decimal l = decimal.Parse(this.Value, CultureInfo.InvariantCulture);
                         return l.CompareTo(r);
                     }
 
                     case RTFieldType.Float:
                     {
-                        double l = double.Parse(this.Value);
-                        return l.CompareTo(double.Parse(other.Value));
+                        double l = double.Parse(this.Value, CultureInfo.InvariantCulture);
+                        return l.CompareTo(double.Parse(other.Value, CultureInfo.InvariantCulture));
                     }
 
                     case RTFieldType.DateString:
@@ -635,13 +639,13 @@ namespace CyveLia.Datafeed
 
                 case RTFieldType.Numeric:
                 {
-                    decimal r = decimal.Parse(ff.m_value);
-                    decimal l = decimal.Parse(this.m_value);
+                    decimal r = decimal.Parse(ff.m_value, CultureInfo.InvariantCulture);
+                    decimal l = decimal.Parse(this.m_value, CultureInfo.InvariantCulture);
                     return l == r;
                 }
 
                 case RTFieldType.Float:
-                    return double.Parse(this.Value) == double.Parse(ff.Value);
+                    return double.Parse(this.Value, CultureInfo.InvariantCulture) == double.Parse(ff.Value, CultureInfo.InvariantCulture);
 
                 case RTFieldType.DateString:
                 case RTFieldType.String:
@@ -936,6 +940,8 @@ namespace CyveLia.Datafeed
             if (dupHandle_ == (void*)(-1))
                 throw new InvalidOperationException("stderr wasn't redirected");
 
+            bool fdOwnsHandle = logFileFd_ != -1;
+
             if (savedErrFd_ != -1)
             {
                 // We wanna be sure stderr restored for logging cleanups
@@ -957,10 +963,10 @@ namespace CyveLia.Datafeed
 
             try
             {
-                // After _close has already closed this handle, this second close can fail; the
-                // failure is ignored and the state is still reset.
-                NativeMethods.CloseHandle(dupHandle_); // it closes redirection for sink_ and
-                                                      // restores original output.
+                // The handle is closed here only when no descriptor took ownership of it.
+                if (!fdOwnsHandle)
+                    NativeMethods.CloseHandle(dupHandle_); // it closes redirection for sink_ and
+                                                          // restores original output.
             }
             catch
             {
