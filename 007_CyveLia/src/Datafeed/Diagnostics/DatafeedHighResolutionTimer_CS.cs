@@ -6,8 +6,8 @@ namespace CyveLia.Datafeed.Diagnostics
 {
     /// <summary>
     /// Wraps a raw Stopwatch tick count so start and end readings can be compared, subtracted and
-    /// hashed. Value equality compares only the tick count, and the instance operators dereference
-    /// both sides, so a null operand throws.
+    /// hashed. Value equality compares only the tick count; == and != accept null operands, while the
+    /// other operators dereference both sides, so a null operand throws there.
     /// </summary>
     public class TickValue : IComparable<TickValue>, IEquatable<TickValue>, IComparable
     {
@@ -46,11 +46,19 @@ namespace CyveLia.Datafeed.Diagnostics
 
         public static bool operator == (TickValue t1, TickValue t2)
         {
+            if ((object)t1 == null || (object)t2 == null)
+            {
+                return (object)t1 == (object)t2;
+            }
             return (t1.ticks_ == t2.ticks_) ? true : false;
         }
 
         public static bool operator != (TickValue t1, TickValue t2)
         {
+            if ((object)t1 == null || (object)t2 == null)
+            {
+                return (object)t1 != (object)t2;
+            }
             return (t1.ticks_ != t2.ticks_) ? true : false;
         }
 
