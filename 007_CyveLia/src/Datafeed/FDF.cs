@@ -23,7 +23,7 @@ namespace CyveLia.Datafeed
 
         #region DLLENtryPoints { General }
         [DllImport(DATA_FEED_LIB)]
-        [return: MarshalAs(UnmanagedType.U8)]
+        [return: MarshalAs(UnmanagedType.U4)]
         private static extern uint FDF_get_property(IntPtr name, IntPtr dest,
             IntPtr /*(const char *)*/ def_val);
 
@@ -162,7 +162,7 @@ namespace CyveLia.Datafeed
                 if (ret != ErrorCode.NoError)
                 {
                     throw new DatafeedException(ret, "ConnInfo.set",
-                        $"Failed to set conn info, connInfo: {value}");
+                        "Failed to set conn info, connInfo: [excluded]");
                 }
             }
         }
@@ -184,7 +184,7 @@ namespace CyveLia.Datafeed
             if (ret != ErrorCode.NoError)
             {
                 throw new DatafeedException(ret, "SetConnInfo",
-                    $"Failed to set conn info, hostPort: {hostPort} accessToken: {accessToken}");
+                    $"Failed to set conn info, hostPort: {hostPort}");
             }
         }
 
@@ -247,7 +247,7 @@ namespace CyveLia.Datafeed
                 throw new DatafeedException(ret, "SetConnInfo",
                     $"Failed to set conn info," +
                     $"hostPort: {hostPort} userSerial: {userSerial} deviceId: {deviceId} " +
-                    $"key: {key} counter: {counter} path: {path} forceInput: {forceInput} machineAccount: {machineAccount}");
+                    $"counter: {counter} path: {path} forceInput: {forceInput} machineAccount: {machineAccount}");
             }
         }
 
@@ -555,20 +555,23 @@ namespace CyveLia.Datafeed
                 }
             }
 
-            // The lock is released before the native call. A message for the new tag could
-            // therefore reach OnMessageDelegateWrapper before the tag is added below; such an
-            // early message is logged and dropped.
+            // The lock is held across the native call, so a message for the new tag waits in
+            // OnMessageDelegateWrapper until the tag is added below.
             IntPtr cbPtr = Marshal.GetFunctionPointerForDelegate(msgCbWrapper);
 
             int tag;
-            var ret = FDF_request(req.mImpl, cbPtr, IntPtr.Zero, out tag);
-            // The tag is recorded whatever FDF_request returns. On a hard failure it is still
-            // added to the table before the exception is thrown.
-            sub.Tag = tag;
-
+            ErrorCode ret;
             using (new FDFLockGuard())
             {
-                subscriptions.Add(tag, sub);
+                ret = FDF_request(req.mImpl, cbPtr, IntPtr.Zero, out tag);
+                // The tag is set on the subscription whatever FDF_request returns, but it is only
+                // added to the table when the request succeeded or was queued.
+                sub.Tag = tag;
+
+                if (ret == ErrorCode.NoError || ret == ErrorCode.NoServ || ret == ErrorCode.NoConn)
+                {
+                    subscriptions.Add(tag, sub);
+                }
             }
 
             // NoServ and NoConn are not failures here. The request stays registered and the caller
@@ -689,8 +692,8 @@ namespace CyveLia.Datafeed
         private static extern ErrorCode FDF_get_record(Int32 tag, IntPtr rec);
 
         /// <summary>
-        /// The native return code is ignored. If the tag has no record, the caller receives the
-        /// freshly allocated, unfilled record rather than an exception.
+        /// A native error, such as a tag with no record, throws rather than returning the freshly
+        /// allocated, unfilled record.
         /// </summary>
         public static RTRecord GetRecord(RTSubscription sub)
         {
@@ -700,7 +703,11 @@ namespace CyveLia.Datafeed
                     "sub cannot be null", new ArgumentNullException(nameof(sub)));
             }
             var managedRecord = new RTRecord();
-            FDF_get_record(sub.Tag, managedRecord.mImpl);
+            ErrorCode ret = FDF_get_record(sub.Tag, managedRecord.mImpl);
+            if (ret != ErrorCode.NoError)
+            {
+                throw new DatafeedException(ret, "GetRecord", $"Failed to get record, sub: {sub}");
+            }
             return managedRecord;
         }
         #endregion
@@ -1038,7 +1045,7 @@ namespace CyveLia.Datafeed
         /// the server but have not yet been dispatched to a callback.
         /// </summary>
         [DllImport(DATA_FEED_LIB)]
-        [return: MarshalAs(UnmanagedType.U8)]
+        [return: MarshalAs(UnmanagedType.U4)]
         private static extern UInt32 FDF_message_queue_size();
         /// <summary>
         /// Widened to UInt64 for the public property; the native count is at most UInt32.MaxValue.
