@@ -181,13 +181,13 @@ namespace CyveLia.Datafeed
                 if(obj == null)
                     return false;
 
-                if(obj.GetType() == typeof(RTSubscription))
+                if(obj is RTSubscription)
                 {
                     RTSubscription sub = obj as RTSubscription;
                     GC.KeepAlive(this);
                     return Equals(sub);
                 }
-                throw new ArgumentNullException("object is not an RTConsumer::RTSubscription");
+                return false;
             }
             public bool equals(RTSubscription other)
             {
@@ -519,8 +519,8 @@ namespace CyveLia.Datafeed
                 return tag;//Success
             }
             /// <summary>
-            /// This is called by a member's Cancel while the member holds its own m_locker, and
-            /// then takes the master's m_locker. The lock order is member first, then master.
+            /// This is called by a member's Cancel, which already holds the master's m_locker and
+            /// then its own, so re-entering the master's m_locker here does not block. The lock order is master first, then member.
             /// </summary>
             internal void RemoveMemberSub(RTSubscription sub)
             {
@@ -570,6 +570,7 @@ namespace CyveLia.Datafeed
            internal override int Cancel(RTConsumer canceler)
             {
                 int tag;
+                Monitor.Enter(m_MasterSub.m_locker);
                 Monitor.Enter(m_locker);
                 try
                 {
@@ -591,6 +592,7 @@ namespace CyveLia.Datafeed
                 finally
                 {
                     Monitor.Exit(m_locker);
+                    Monitor.Exit(m_MasterSub.m_locker);
                 }
                 return tag;//Success
             
@@ -706,7 +708,10 @@ namespace CyveLia.Datafeed
             /// </summary>
             protected override void OnDoWork(System.ComponentModel.DoWorkEventArgs e)
             {
-                System.Threading.Thread.CurrentThread.Name = "RTConsumer.Dispatch";
+                // A pool thread that already has a name throws when renamed, so only an unnamed
+                // thread is named.
+                if (System.Threading.Thread.CurrentThread.Name == null)
+                    System.Threading.Thread.CurrentThread.Name = "RTConsumer.Dispatch";
                 System.DateTime nw = System.DateTime.Now;
                 Trace.WriteLineIf(RTLogger.TraceVerbose, string.Format("[{0}] CyveLia::Datafeed::RTConsumer::DispatchWorker::OnDoWork Starting background dispatching on thread '{1}':{2}",  Thread.CurrentThread.Name, Thread.CurrentThread.ManagedThreadId, nw.ToString(RTLogger.DateTimeFormat)));
                 //assign current logger instance to the c++ sink  since the thread executing dispatch loop is different from the thread that created the consumer.
@@ -832,6 +837,7 @@ namespace CyveLia.Datafeed
             ConnectCompletedEventArgs args = new ConnectCompletedEventArgs(this, isConnected, cntr_msg, e, canceled, eventArgs);
             if (asyncOp != null)
             {
+                SynchronizationContext prevCtx = SynchronizationContext.Current;
                 try
                 {
                     // PostOperationCompleted marks the operation as finished, so a fresh
@@ -849,9 +855,9 @@ namespace CyveLia.Datafeed
                 }
                 finally
                 {
-                    // AsyncOperationManager.SynchronizationContext is per thread. It is reset so
+                    // AsyncOperationManager.SynchronizationContext is per thread. It is restored so
                     // the dispatch thread does not keep the caller's context.
-                    AsyncOperationManager.SynchronizationContext = null;
+                    SynchronizationContext.SetSynchronizationContext(prevCtx);
                 }
                 
             }
@@ -944,6 +950,7 @@ namespace CyveLia.Datafeed
             Exception error     = null;
             bool upLock         = false;
             bool prev_conn      = false;
+            bool loopStarted    = false;
             DispatchMode dm     = (DispatchMode)Interlocked.Read(ref m_dispatchMode);
             // Another dispatch mode is tolerated only while the background worker is still busy.
             // That is the asynchronous loop of an earlier connect, which start_dispatch_loop will
@@ -1006,6 +1013,7 @@ namespace CyveLia.Datafeed
                 //the issue is that CompletionMethod is invoked over the dispatch loop. If we miss or defer the dispatch loop, the control message
                 // handling (OnConection, OnDisconnect) is missed (deferred).
 
+                loopStarted = true;
                 start_dispatch_loop();
 
                 switch(dataSrc)
@@ -1028,7 +1036,8 @@ namespace CyveLia.Datafeed
             catch(Exception ex)
             {
                 error = ex;
-                stop_dispatch_loop();
+                if (loopStarted)
+                    stop_dispatch_loop();
             }
             finally
             {
@@ -1045,6 +1054,13 @@ namespace CyveLia.Datafeed
         {
             if (m_dispatchWorker.IsBusy)
             {
+                // A loop that is winding down after a cancel is started again once it completes.
+                if (m_dispatchWorker.CancellationPending)
+                {
+                    m_dispatchWorker.RunWorkerCompleted += restart_dispatch_loop;
+                    if (!m_dispatchWorker.IsBusy)
+                        restart_dispatch_loop(this, null);
+                }
                 GC.KeepAlive(this);
             }
             else if ((DispatchMode)Interlocked.CompareExchange(ref m_dispatchMode, (int)DispatchMode.Asynchronous, (int)DispatchMode.None) != DispatchMode.None)
@@ -1071,6 +1087,7 @@ namespace CyveLia.Datafeed
         {
             try
             {
+                m_dispatchWorker.RunWorkerCompleted -= restart_dispatch_loop;
                 m_dispatchWorker.CancelAsync();
             }
             finally
@@ -1080,6 +1097,12 @@ namespace CyveLia.Datafeed
                 Interlocked.Exchange(ref m_dispatchMode, (int)DispatchMode.None);
             }
             GC.KeepAlive(this);
+        }
+
+        private void restart_dispatch_loop(object sender, RunWorkerCompletedEventArgs e)
+        {
+            m_dispatchWorker.RunWorkerCompleted -= restart_dispatch_loop;
+            start_dispatch_loop();
         }
 
         #endregion
@@ -1122,7 +1145,7 @@ namespace CyveLia.Datafeed
                             rc = m_fireConsumer->set_connection_info(ctx.marshal_as(value));
                         }
                         if (rc != fire.rt_errno.ERRNO_OK)
-                            throw new DatafeedException((ErrorCode)rc, "RT_Consumer::set_connection_info", string.Format("Fail to set conn info: {0}", value));
+                            throw new DatafeedException((ErrorCode)rc, "RT_Consumer::set_connection_info", "Fail to set conn info");
                     }
                     finally
                     {
@@ -1535,6 +1558,7 @@ namespace CyveLia.Datafeed
                 if (m_dispatchWorker.IsBusy)
                 {
                     string s = string.Format("Dispatching is already started asynchronously on thread: {0}", m_dispatchWorker.ToString());
+                    Interlocked.Exchange(ref m_dispatchMode, (int)DispatchMode.None);
                     System.DateTime nw = System.DateTime.Now;
                     Trace.WriteLineIf(RTLogger.TraceWarning, string.Format("[{1}] CyveLia::Datafeed::RTConsumer::Dispatch, {0}", s, nw.ToString(RTLogger.DateTimeFormat)));
                     throw new InvalidOperationException(s);
@@ -1782,7 +1806,8 @@ namespace CyveLia.Datafeed
                 locked = m_locker.TryEnterWriteLock(TRY_LOCK_TIMEOUT);
                 // Only one file subscription can be registered at a time, because FROM_FILE_TAG is
                 // a single fixed dictionary key.
-                m_subsByTag.Add(RTSubscription.FROM_FILE_TAG, sub);           
+                if (sub != null)
+                    m_subsByTag[RTSubscription.FROM_FILE_TAG] = sub;
             }
             finally
             {
@@ -2013,6 +2038,7 @@ namespace CyveLia.Datafeed
                 if (m_dispatchWorker.IsBusy)
                 {
                     string s =  string.Format("Dispatching is already started asynchronously on thread: {0}", m_dispatchWorker.ToString());
+                    Interlocked.Exchange(ref m_dispatchMode, (int)DispatchMode.None);
                     System.DateTime nw = System.DateTime.Now;
                     Trace.WriteLineIf(RTLogger.TraceWarning, string.Format("[{1}] CyveLia::Datafeed::RTConsumer::CheckDispatcherAvailability, {0}", s, nw.ToString(RTLogger.DateTimeFormat)));
                     throw new InvalidOperationException(s);
