@@ -221,7 +221,7 @@ namespace CyveLia.Datafeed {
             if (converter == null) { 
               return null;
             }
-            return (VAL_T)converter.ConvertFromString(str);
+            return (VAL_T)converter.ConvertFromInvariantString(str);
         }
       } catch (Exception ex) {
 
@@ -326,17 +326,17 @@ namespace CyveLia.Datafeed {
       // This is reference comparison, because no operator is defined for this type.
       if (this == other) {
         return 0;
-      } else if (other == null || string.IsNullOrEmpty(other.Value)) {
+      } else if (other == null || (string.IsNullOrEmpty(other.Value) && !string.IsNullOrEmpty(this.Value))) {
         return 1;
-      } else if (string.IsNullOrEmpty(this.Value)) {
-        return 1;
+      } else if (string.IsNullOrEmpty(this.Value) && !string.IsNullOrEmpty(other.Value)) {
+        return -1;
       }
       int idCmp = this.Id.CompareTo(other.Id);
       if (idCmp != 0) {
         return idCmp;
       }
-      // Values are compared with the culture-sensitive String.CompareTo.
-      return this.Value.CompareTo(other.Value);
+      // Values are compared with the culture-sensitive string.Compare, which also orders null.
+      return string.Compare(this.Value, other.Value);
     }
 
     /// <summary>
