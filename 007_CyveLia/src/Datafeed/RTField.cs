@@ -103,17 +103,19 @@ namespace CyveLia.Datafeed {
           throw new ObjectDisposedException("RTField");
         }
         string str = (value == null) ? "" : value;
-        // The previous buffer is freed before a new one replaces it, so each set holds exactly one
+        // The previous buffer is freed once a new one replaces it, so each set holds exactly one
         // buffer.
-        if (wrappedStr != System.IntPtr.Zero) {
-          Marshal.FreeHGlobal(wrappedStr);
-        }
-        wrappedStr = Marshal.StringToHGlobalAnsi(str);
-        if (!RT_Field_set_str(mImpl, wrappedStr, str.Length)) {
+        System.IntPtr newStr = Marshal.StringToHGlobalAnsi(str);
+        if (!RT_Field_set_str(mImpl, newStr, str.Length)) {
+          Marshal.FreeHGlobal(newStr);
           throw new DatafeedException(ErrorCode.Unknown,
             "str.set",
             "Wrapper failure in RTField str set property");
         }
+        if (wrappedStr != System.IntPtr.Zero) {
+          Marshal.FreeHGlobal(wrappedStr);
+        }
+        wrappedStr = newStr;
       }
     }
 
@@ -158,12 +160,13 @@ namespace CyveLia.Datafeed {
           "ToDouble",
           "Wrapper failure in RTField ToDouble method");
       }
-      // The text is parsed on the managed side with the current culture. An empty value or a parse
+      // The text is parsed on the managed side with the invariant culture. An empty value or a parse
       // failure yields 0.0, and a parse failure is also logged at debug level.
       double ret = 0.0;
       if (size > 0 && p_str != IntPtr.Zero) {
         try {
-          ret = Double.Parse(Marshal.PtrToStringAnsi(p_str, size));
+          ret = Double.Parse(Marshal.PtrToStringAnsi(p_str, size),
+            System.Globalization.CultureInfo.InvariantCulture);
         }
         catch (System.Exception ex) {
           RTLogger.Log(LogLevel.Debug, 
