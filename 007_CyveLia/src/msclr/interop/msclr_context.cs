@@ -23,12 +23,16 @@ namespace msclr.interop
         private unsafe sbyte* _ptr;
 
         /// <summary>
-        /// Hands the native buffer back to the native array deleter; the pointer is not cleared, so
-        /// a second Dispose would pass the same pointer again.
+        /// Hands the native buffer back to the native array deleter; the pointer is cleared, so a
+        /// second Dispose passes nothing again.
         /// </summary>
         private unsafe void Release()
         {
-            NativeMethods.DeleteArray((void*)_ptr);
+            if (_ptr != null)
+            {
+                NativeMethods.DeleteArray((void*)_ptr);
+                _ptr = null;
+            }
         }
 
         protected virtual void Dispose(bool disposing)
@@ -75,7 +79,10 @@ namespace msclr.interop
             // The zero check covers a null input string, for which no unmanaged memory was
             // allocated.
             if (_ip != IntPtr.Zero)
+            {
                 Marshal.FreeHGlobal(_ip);
+                _ip = IntPtr.Zero;
+            }
         }
 
         protected virtual void Dispose(bool disposing)
@@ -108,8 +115,8 @@ namespace msclr.interop
         }
 
         /// <summary>
-        /// Items that are not IDisposable are skipped, and the list is not cleared, so disposing
-        /// twice would dispose each node again.
+        /// Items that are not IDisposable are skipped, and the list is cleared afterwards, so
+        /// disposing twice does not dispose any node again.
         /// </summary>
         private void CleanUp()
         {
@@ -119,6 +126,7 @@ namespace msclr.interop
                 if (disposable != null)
                     disposable.Dispose();
             }
+            _clean_up_list.Clear();
         }
 
         /// <summary>
@@ -157,7 +165,10 @@ namespace msclr.interop
         {
             // A zero handle means nothing was allocated, so FreeBSTR is skipped.
             if (_ip != IntPtr.Zero)
+            {
                 Marshal.FreeBSTR(_ip);
+                _ip = IntPtr.Zero;
+            }
         }
 
         protected virtual void Dispose(bool disposing)
