@@ -63,7 +63,7 @@ namespace CyveLia.Datafeed
         {
             // A null source, or one with no native object, gives a default-constructed instance
             // instead of an error.
-            if (other == null || other.mImpl == IntPtr.Zero)
+            if (other == null || other.disposed || other.mImpl == IntPtr.Zero)
             {
                 mImpl = KeyCounter_new();
             }
