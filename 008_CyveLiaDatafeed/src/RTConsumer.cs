@@ -499,7 +499,7 @@ namespace CyveLia.Datafeed
                     // buffer.
                     if (!RT_Consumer_set_connection_info_str(mImpl, c_value, out err))
                     {
-                        throw new DatafeedException(ErrorCode.Unknown, "SetConnInfo", "Wrapper exception for SetConnInfo: value: " + value);
+                        throw new DatafeedException(ErrorCode.Unknown, "SetConnInfo", "Wrapper exception for SetConnInfo: value: [excluded]");
                     }
                 } finally
                 {
@@ -507,7 +507,7 @@ namespace CyveLia.Datafeed
                 }
                 if (err != ErrorCode.NoError)
                 {
-                    throw new DatafeedException(err, "ConnInfo.set", "Failed to set conn info: " + value);
+                    throw new DatafeedException(err, "ConnInfo.set", "Failed to set conn info: value: [excluded]");
                 }
             }
         }
@@ -1405,21 +1405,27 @@ namespace CyveLia.Datafeed
             IntPtr cb = Marshal.GetFunctionPointerForDelegate(onMsg);
             int tag;
             ErrorCode err;
-            // The closure is always IntPtr.Zero. The shared onMsg wrapper tells subscriptions
-            // apart only by the tag that the native side reports.
-            if (!RT_Consumer_request(mImpl, req.mImpl, cb, IntPtr.Zero, out tag, out err))
-            {
-                throw new DatafeedException(ErrorCode.Unknown, "Request", String.Format("The wrapper encountered an error, req: {0} callback: {1}", req, callback));
-            }
-            // The tag is set before the entry becomes visible in the table, so OnMessageWrapper
-            // never sees a subscription without its tag.
-            tmp.Tag = tag;
+            // The native request is made under the lock, so a message for the new tag waits in
+            // OnMessageWrapper until the entry has been added.
             using (new ConsumerLockGuard(this))
             {
-                // The entry is added even when err is NoServ or NoConn. In those cases the native
-                // side has queued the request, and updates that arrive later for this tag must
-                // find their subscription here. Hashtable.Add throws if the tag is already a key.
-                subscriptions.Add(tag, tmp);
+                // The closure is always IntPtr.Zero. The shared onMsg wrapper tells subscriptions
+                // apart only by the tag that the native side reports.
+                if (!RT_Consumer_request(mImpl, req.mImpl, cb, IntPtr.Zero, out tag, out err))
+                {
+                    throw new DatafeedException(ErrorCode.Unknown, "Request", String.Format("The wrapper encountered an error, req: {0} callback: {1}", req, callback));
+                }
+                // The tag is set before the entry becomes visible in the table, so OnMessageWrapper
+                // never sees a subscription without its tag.
+                tmp.Tag = tag;
+                // The entry is added when err is NoError, NoServ or NoConn. In the last two cases
+                // the native side has queued the request, and updates that arrive later for this
+                // tag must find their subscription here. A request that failed outright is not
+                // added. Hashtable.Add throws if the tag is already a key.
+                if (err == ErrorCode.NoError || err == ErrorCode.NoServ || err == ErrorCode.NoConn)
+                {
+                    subscriptions.Add(tag, tmp);
+                }
             }
             // NoServ and NoConn are only logged as warnings, and the caller still receives a
             // subscription object it can cancel later. Any other non-zero code throws.
