@@ -268,10 +268,10 @@ namespace CyveLia.Datafeed
 						return null;
 
 					default:
-						// ConvertFromString throws for unsupported text or types; the catch below
-						// turns that into null.
+						// ConvertFromInvariantString reads the text in the invariant culture and throws
+						// for unsupported text or types; the catch below turns that into null.
 						var conv = TypeDescriptor.GetConverter(typeof(VAL_T));
-						return conv == null ? null : (VAL_T?)conv.ConvertFromString(value);						
+						return conv == null ? null : (VAL_T?)conv.ConvertFromInvariantString(value);						
 				}
 				#endregion
 			}
@@ -373,7 +373,8 @@ namespace CyveLia.Datafeed
 		/// </summary>
 		/// <param name="other">The other RTFidField to compare against this one</param>
 		/// <returns>
-		/// [1] The other RTFidField is null, or either RTFidField has an empty value
+		/// [1] The other RTFidField is null, or only this RTFidField has an empty value
+		/// [-1] Only the other RTFidField has an empty value
 		/// Otherwise the result of comparing the integer ids of the two items, then their values
 		/// </returns>
 		public int CompareTo(RTFidField other)
@@ -382,14 +383,17 @@ namespace CyveLia.Datafeed
 			if (this == other)
 				return 0;
 
-			// If either value is empty, this instance is reported greater, whichever side is
-			// empty.
-			if (other == null || string.IsNullOrEmpty(other.Value) || string.IsNullOrEmpty(Value))
+			// An empty value sorts after a non-empty one; two empty values fall through to the Id
+			// comparison.
+			if (other == null)
 				return 1;
+			bool thisEmpty = string.IsNullOrEmpty(Value);
+			if (thisEmpty != string.IsNullOrEmpty(other.Value))
+				return thisEmpty ? 1 : -1;
 
 			int comp = Id.CompareTo(other.Id);
 			// Orders by Id, then by value using culture-sensitive string comparison.
-			return comp != 0 ? comp : Value.CompareTo(other.Value);
+			return comp != 0 ? comp : string.Compare(Value, other.Value);
 		}
 
 		/// <summary>
