@@ -179,15 +179,19 @@ namespace CyveLia.Datafeed
 
 				value = value ?? "";
 
-                // Frees the previous buffer before allocating the new one, so repeated sets do not
-                // accumulate unmanaged memory.
+                // Frees the previous buffer once native code accepts the new one, so repeated sets do
+                // not accumulate unmanaged memory and a failed set leaves the field's text in place.
+                IntPtr newStr = Marshal.StringToHGlobalAnsi(value);
+
+                if(!RT_Field_set_str(mImpl, newStr, value.Length))
+                {
+                    Marshal.FreeHGlobal(newStr);
+                    throw new DatafeedException(ErrorCode.Unknown, "str.set", "Wrapper failure in RTField str set property");           
+                }
+
                 if (wrappedStr != IntPtr.Zero)
                     Marshal.FreeHGlobal(wrappedStr);
-
-                wrappedStr = Marshal.StringToHGlobalAnsi(value);
-
-                if(!RT_Field_set_str(mImpl, wrappedStr, value.Length))
-                    throw new DatafeedException(ErrorCode.Unknown, "str.set", "Wrapper failure in RTField str set property");           
+                wrappedStr = newStr;
                     
 			}
 		}
@@ -227,7 +231,7 @@ namespace CyveLia.Datafeed
 		public double ToDouble()
 		{
 			// Unlike the other conversions, this parses in managed code with Double.Parse under
-			// the current culture. Empty or unparsable text gives 0 instead of throwing; only a
+			// the invariant culture. Empty or unparsable text gives 0 instead of throwing; only a
 			// native failure throws.
 			if (disposed) throw new ObjectDisposedException("RTField");
 			IntPtr ptr;
@@ -240,7 +244,7 @@ namespace CyveLia.Datafeed
             if(size > 0 && ptr != IntPtr.Zero)
                 try
                 {
-                    ret = Double.Parse(Marshal.PtrToStringAnsi(ptr, size));
+                    ret = Double.Parse(Marshal.PtrToStringAnsi(ptr, size), System.Globalization.CultureInfo.InvariantCulture);
                 }
                 catch (Exception e)
                 {
