@@ -513,10 +513,10 @@ namespace CyveLia.Datafeed
             String msg = String.Format("The wrapper encountered an error. Args: {0}, \"{1}\"", fieldId, defaultIfNotFound);
             throw new DatafeedException(ErrorCode.Unknown, "GetFieldName", msg);
           }
-          // A zero name pointer means native code gave no name, so the caller's default is used as
-          // given.
+          // A zero name pointer means native code gave no name, so the caller's default is used,
+          // with a null default read as empty text like the one sent to native code.
           if (pname == IntPtr.Zero) {
-            fldName = defaultIfNotFound;
+            fldName = defaultIfNotFound ?? "";
           } else {
             fldName = Marshal.PtrToStringAnsi(pname);
           }
@@ -838,7 +838,7 @@ namespace CyveLia.Datafeed
         // positions 0, 1 and 2, then returns false.
         if (beforeFirstElement) {
           beforeFirstElement = false;
-          return true;
+          return idx < count;
         } else {
           return ++idx < count;
         }
