@@ -1176,6 +1176,7 @@ namespace CyveLia.Datafeed
                             current.Dispose();
                         }
                         RT_Message_field_iterator_delete(it);
+                        it = IntPtr.Zero;
                     }
                     disposed = true;
                 }
@@ -1316,7 +1317,11 @@ namespace CyveLia.Datafeed
                 }
                 beforeFirstElement = true;
                 // Reset clears disposed, which makes an enumerator usable again after Dispose
-                // because it now holds a live iterator.
+                // because it now holds a live iterator, again released by the finalizer.
+                if (disposed)
+                {
+                    GC.ReRegisterForFinalize(this);
+                }
                 disposed = false;
                 pastEnd = false;
             }
