@@ -697,6 +697,7 @@ public class RTRecord : IDisposable, IEnumerable<RTFidField> {
 				}
 				if (it != IntPtr.Zero) {
 					RT_Record_field_iterator_delete (it);
+					it = IntPtr.Zero;
 				}
 				disposed = true;
 			}
@@ -740,11 +741,20 @@ public class RTRecord : IDisposable, IEnumerable<RTFidField> {
 			if (disposed) {
 				throw new ObjectDisposedException ("RTRecord.Enumerator");
 			}
-			// The first call only leaves the before-first state and allocates the field wrapper;
-			// the native iterator is already positioned by RT_Record_begin, so advancing here
-			// would skip the first field.
+			// The first call leaves the before-first state, checks for an empty record and allocates
+			// the field wrapper; the native iterator is already positioned by RT_Record_begin, so
+			// advancing here would skip the first field.
 			if (beforeFirstElement) {
 				beforeFirstElement = false;
+				bool first_end;
+				if (!RT_Record_field_iterator_is_end (it, rec.mImpl, out first_end)) {
+					throw new DatafeedException (ErrorCode.Unknown, "MoveNext",
+						"The wrapper encountered an error");
+				}
+				if (first_end) {
+					pastEnd = true;
+					return false;
+				}
 				current = new RTFidField ();
 				return true;
 			}
@@ -787,6 +797,7 @@ public class RTRecord : IDisposable, IEnumerable<RTFidField> {
 			}
 			if (it != IntPtr.Zero) {
 				RT_Record_field_iterator_delete (it);
+				it = IntPtr.Zero;
 			}
 			if (rec.disposed) {
 				throw new ObjectDisposedException ("RTRecord");
@@ -800,6 +811,9 @@ public class RTRecord : IDisposable, IEnumerable<RTFidField> {
 			// The state matches a newly built enumerator, so the next MoveNext again only leaves
 			// the before-first state.
 			beforeFirstElement = true;
+			if (disposed) {
+				GC.ReRegisterForFinalize (this);
+			}
 			disposed = false;
 			pastEnd = false;
 		}
