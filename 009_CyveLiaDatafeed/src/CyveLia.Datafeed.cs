@@ -128,6 +128,7 @@ public class KeyCounter : IDisposable {
     if (!disposed) {
       if (mImpl != IntPtr.Zero) {
         KeyCounter_delete(mImpl);
+        mImpl = IntPtr.Zero;
       }
       disposed = true;
     }
