@@ -525,9 +525,9 @@ namespace CyveLia.Datafeed
 					// failed and is reported as ErrorCode.Unknown; otherwise err carries the
 					// library's own result. The same pattern repeats throughout the class.
 					if(!RT_Consumer_set_connection_info_str (mImpl, ptr, out err))
-						throw new DatafeedException(ErrorCode.Unknown,"SetConnInfo","Wrapper exception for SetConnInfo: value: " + value);
+						throw new DatafeedException(ErrorCode.Unknown,"SetConnInfo","Wrapper exception for SetConnInfo: value: [excluded]");
 					if(err != ErrorCode.NoError)
-						throw new DatafeedException(err,"ConnInfo.set","Failed to set conn info: " + value);
+						throw new DatafeedException(err,"ConnInfo.set","Failed to set conn info: [excluded]");
 				} finally 
 				{
 					Marshal.FreeHGlobal (ptr);
@@ -1057,14 +1057,18 @@ namespace CyveLia.Datafeed
 			IntPtr dMsgCb = Marshal.GetFunctionPointerForDelegate(onMsg); //will keep our onMsg wrapper
 			
 			ErrorCode err;
-			if(!RT_Consumer_request (mImpl, req.mImpl, dMsgCb, IntPtr.Zero, out Int32 retTag, out err))
-					throw new DatafeedException(ErrorCode.Unknown,"Request",$"The wrapper encountered an error, req: {req} callback: {callback}");
-			ret.Tag = retTag;
-			// The subscription is stored under the tag returned by the native call so
-			// OnMessageWrapper can route messages to it.
+			// The native call runs under the lock, and the subscription is stored under the tag it
+			// returns before OnMessageWrapper can route a message for that tag. A request that
+			// failed outright is not stored.
 			using (new ConsumerLockGuard (this))
 			{
-				subscriptions.Add (retTag, ret);
+				if(!RT_Consumer_request (mImpl, req.mImpl, dMsgCb, IntPtr.Zero, out Int32 retTag, out err))
+						throw new DatafeedException(ErrorCode.Unknown,"Request",$"The wrapper encountered an error, req: {req} callback: {callback}");
+				ret.Tag = retTag;
+				if (err == ErrorCode.NoError || err == ErrorCode.NoServ || err == ErrorCode.NoConn)
+				{
+					subscriptions.Add (retTag, ret);
+				}
 			}
 			// NoServ and NoConn are not failures: the request is queued, so only a warning is
 			// logged and the subscription, already stored under its tag, is returned.
