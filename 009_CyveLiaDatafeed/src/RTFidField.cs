@@ -289,9 +289,9 @@ namespace CyveLia.Datafeed
 
                     default:
                         TypeConverter conv = TypeDescriptor.GetConverter(typeof(T));
-                        // ConvertFromString throws on text it cannot parse; the catch below turns
+                        // ConvertFromInvariantString throws on text it cannot parse; the catch below turns
                         // that into null.
-                        return conv == null ? null : (T?)conv.ConvertFromString(contents);
+                        return conv == null ? null : (T?)conv.ConvertFromInvariantString(contents);
                 }
             }
             catch (Exception e)
@@ -396,10 +396,10 @@ namespace CyveLia.Datafeed
         {
             if(object.ReferenceEquals(this, other))
                 return 0;
-            if(other == null || string.IsNullOrEmpty(other.Value))
+            if(other == null)
                 return 1;
-            if(string.IsNullOrEmpty(Value))
-                return 1;
+            if(string.IsNullOrEmpty(Value) || string.IsNullOrEmpty(other.Value))
+                return string.IsNullOrEmpty(other.Value).CompareTo(string.IsNullOrEmpty(Value));
             int ival;
             // Ordering is by Id first, then by a culture-sensitive comparison of the text.
             if((ival = Id.CompareTo(other.Id)) != 0)
