@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Runtime.InteropServices;
 
 namespace CyveLia.Datafeed
@@ -129,13 +130,17 @@ namespace CyveLia.Datafeed
                 if (disposed)
                     throw new ObjectDisposedException("RTField");
                 string s = (value != null) ? value : "";
-                // The previous buffer is released before a new one is allocated. If the native set
-                // then fails, the new buffer stays in wrappedStr and is freed at Dispose.
+                // The previous buffer is released once the native set accepts a new one. If the
+                // native set fails, the new buffer is freed and the old one stays in wrappedStr.
+                IntPtr newStr = Marshal.StringToHGlobalAnsi(s);
+                if (!RT_Field_set_str(mImpl, newStr, s.Length))
+                {
+                    Marshal.FreeHGlobal(newStr);
+                    throw new DatafeedException(ErrorCode.Unknown, "str.set", "Wrapper failure in RTField str set property");
+                }
                 if (wrappedStr != IntPtr.Zero)
                     Marshal.FreeHGlobal(wrappedStr);
-                wrappedStr = Marshal.StringToHGlobalAnsi(s);
-                if (!RT_Field_set_str(mImpl, wrappedStr, s.Length))
-                    throw new DatafeedException(ErrorCode.Unknown, "str.set", "Wrapper failure in RTField str set property");
+                wrappedStr = newStr;
             }
         }
 
@@ -186,7 +191,7 @@ namespace CyveLia.Datafeed
         
         
         /// <summary>
-        /// Parses the text with double.Parse under the current culture. Empty or unparsable text
+        /// Parses the text with double.Parse under the invariant culture. Empty or unparsable text
         /// gives 0 and a debug log entry instead of an exception.
         /// </summary>
         public double ToDouble()
@@ -202,7 +207,7 @@ namespace CyveLia.Datafeed
             {
                 try
                 {
-                    d = double.Parse(Marshal.PtrToStringAnsi(str, size));
+                    d = double.Parse(Marshal.PtrToStringAnsi(str, size), CultureInfo.InvariantCulture);
                 }
                 catch(Exception e)
                 {
