@@ -589,9 +589,12 @@ namespace CyveLia.Datafeed
                     }
                     if (namePtr == IntPtr.Zero)
                     {
-                        ret = defaultIfNotFound;
+                        ret = defaultIfNotFound ?? "";
                     }
-                    ret = Marshal.PtrToStringAnsi(namePtr);
+                    else
+                    {
+                        ret = Marshal.PtrToStringAnsi(namePtr);
+                    }
                 }
                 finally
                 {
