@@ -1202,6 +1202,7 @@ namespace CyveLia.Datafeed
                             current.Dispose();
                         }
                         RT_Message_field_iterator_delete(it);
+                        it = IntPtr.Zero;
                     }
                     disposed = true;
                 }
@@ -1320,6 +1321,9 @@ namespace CyveLia.Datafeed
                 beforeFirstElement = true;
                 // Reset clears the disposed flag, so calling it after Dispose makes the enumerator
                 // usable again with a new iterator.
+                if (disposed) {
+                    GC.ReRegisterForFinalize(this);
+                }
                 disposed = false;
                 pastEnd = false;
             }
