@@ -201,7 +201,7 @@ namespace CyveLia.Datafeed
 
                 if (rc != ErrorCode.NoError)
                 {
-                    throw new DatafeedException(rc, "ConnInfo.set", "Failed to set conn info, connInfo: " + value);
+                    throw new DatafeedException(rc, "ConnInfo.set", "Failed to set conn info, connInfo: [excluded]");
                 }
             }
         }
@@ -663,27 +663,30 @@ namespace CyveLia.Datafeed
                 }
             }
 
-            // The native call is made outside the lock.
             IntPtr fxnPtr = System.Runtime.InteropServices.Marshal.GetFunctionPointerForDelegate(msgCbWrapper);
 
             ErrorCode rc;
             int tag;
 
-            // A tag is produced even when the result is NoServ or NoConn, because the request is
-            // queued natively in those cases; the subscription is registered before rc is checked
-            // so that a queued request can still route messages once it becomes active.
-            rc = FDF_request(req.mImpl, fxnPtr, System.IntPtr.Zero, out tag);
-            retVal.Tag = tag;
-
+            // The native call and the table update run under one lock, so a message for the new
+            // tag waits in OnMessageDelegateWrapper until the subscription has been added.
             using (new FDFLockGuard())
             {
+                // A tag is produced even when the result is NoServ or NoConn, because the request
+                // is queued natively in those cases; such a subscription is registered so that it
+                // can still route messages once it becomes active.
+                rc = FDF_request(req.mImpl, fxnPtr, System.IntPtr.Zero, out tag);
+                retVal.Tag = tag;
+
                 // Hashtable.Add throws if the tag is already present.
-                subscriptions.Add(tag, retVal);
+                if (rc == ErrorCode.NoError || rc == ErrorCode.NoServ || rc == ErrorCode.NoConn)
+                {
+                    subscriptions.Add(tag, retVal);
+                }
             }
 
             // NoServ and NoConn are treated as success with a warning, because the request stays
-            // queued; any other nonzero code throws after the subscription has already been added
-            // to the table.
+            // queued; any other nonzero code throws, and that subscription is not in the table.
             if (rc == ErrorCode.NoServ)
             {
                 RTLogger.Log(
@@ -822,7 +825,7 @@ namespace CyveLia.Datafeed
         static extern private ErrorCode FDF_get_record(int tag, IntPtr rec);
 
         /// <summary>
-        /// The native return code is ignored, so the returned record may be empty.
+        /// Gets the record of a subscription; a subscription that is no longer valid throws.
         /// </summary>
         public static RTRecord GetRecord(RTSubscription sub)
         {
@@ -833,7 +836,11 @@ namespace CyveLia.Datafeed
 
             RTRecord rec = new RTRecord();
 
-            FDF_get_record(sub.Tag, rec.mImpl);
+            ErrorCode rc = FDF_get_record(sub.Tag, rec.mImpl);
+            if (rc != ErrorCode.NoError)
+            {
+                throw new DatafeedException(rc, "GetRecord", "Failed to get record, sub: " + sub);
+            }
 
             return rec;
         }
