@@ -314,6 +314,8 @@ namespace CyveLia.Datafeed
             // Two-argument form: snapshot, symbol type, options and auth token keep whatever the
             // native constructor gives them.
             mImpl = RT_Request_new(svcNameMem, keyMem);
+            Marshal.FreeHGlobal(svcNameMem);
+            Marshal.FreeHGlobal(keyMem);
             if (mImpl == IntPtr.Zero)
             {
                 throw new DatafeedException(
@@ -340,6 +342,8 @@ namespace CyveLia.Datafeed
             // Built with the same two-argument native call; the snapshot flag is applied
             // afterwards through the setter.
             mImpl = RT_Request_new(svcNameMem, keyMem);
+            Marshal.FreeHGlobal(svcNameMem);
+            Marshal.FreeHGlobal(keyMem);
             if (mImpl == IntPtr.Zero)
             {
                 throw new DatafeedException(
@@ -383,6 +387,10 @@ namespace CyveLia.Datafeed
             // All six values go in one native call, so unlike the three-argument constructor no
             // setter can fail after the allocation.
             mImpl = RT_Request_new_args(svcNameMem, keyMem, snapshotOnly, type, optionsMem, authMem);
+            Marshal.FreeHGlobal(svcNameMem);
+            Marshal.FreeHGlobal(keyMem);
+            Marshal.FreeHGlobal(optionsMem);
+            Marshal.FreeHGlobal(authMem);
             if (mImpl == IntPtr.Zero)
             {
                 throw new DatafeedException(
