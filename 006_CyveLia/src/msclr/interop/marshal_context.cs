@@ -23,6 +23,7 @@ namespace msclr.interop
                 if (disposable != null)
                     disposable.Dispose();
             }
+            _clean_up_list.Clear();
         }
 
         protected virtual void Dispose(bool disposing)
