@@ -165,6 +165,7 @@ namespace CyveLia.Datafeed
         if (mImpl != IntPtr.Zero)
         {
           KeyCounter_delete(mImpl);
+          mImpl = IntPtr.Zero;
         }
         // mark now as being disposed
         this.disposed = true;
