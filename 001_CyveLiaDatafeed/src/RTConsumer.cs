@@ -322,14 +322,14 @@ public partial class RTConsumer : IDisposable {
             ErrorCode err;
             try {
                 if(!RT_Consumer_set_connection_info_str(mImpl, c_value, out err)) {
-                    throw new DatafeedException(ErrorCode.Unknown, "SetConnInfo", "Wrapper exception for SetConnInfo: value: " + value);
+                    throw new DatafeedException(ErrorCode.Unknown, "SetConnInfo", "Wrapper exception for SetConnInfo: value: [excluded]");
                 }
             } finally {
                 Marshal.FreeHGlobal(c_value);
             }
             switch(err) {
                 case ErrorCode.NoError: return;
-                default: throw new DatafeedException(err, "ConnInfo.set", "Failed to set conn info: " + value);
+                default: throw new DatafeedException(err, "ConnInfo.set", "Failed to set conn info: [excluded]");
             }
         }
     }
@@ -1178,20 +1178,24 @@ public partial class RTConsumer : IDisposable {
         int tag;
         ErrorCode err;
 
-        // The closure is IntPtr.Zero, so routing a message back to its RTSubscription relies
-        // entirely on the tag this call returns.
-        if(!RT_Consumer_request(mImpl, req.mImpl, fptrOnMsgUserCb, IntPtr.Zero, out tag, out err)) {
-            throw new DatafeedException(ErrorCode.Unknown, "Request", $"The wrapper encountered an error, req: {req} callback: {callback}");
-        }
-        // The tag is set on the subscription before it becomes the table key, so sub.Tag and the
-        // key always agree.
-        sub.Tag = tag;
-        
+        // The request is made under the lock, so a message for the new tag waits until its
+        // subscription is in the table.
         using(new ConsumerLockGuard(this)) {
+            // The closure is IntPtr.Zero, so routing a message back to its RTSubscription relies
+            // entirely on the tag this call returns.
+            if(!RT_Consumer_request(mImpl, req.mImpl, fptrOnMsgUserCb, IntPtr.Zero, out tag, out err)) {
+                throw new DatafeedException(ErrorCode.Unknown, "Request", $"The wrapper encountered an error, req: {req} callback: {callback}");
+            }
+            // The tag is set on the subscription before it becomes the table key, so sub.Tag and the
+            // key always agree.
+            sub.Tag = tag;
+
             // Hashtable.Add throws ArgumentException if the tag is already present. The entry is
-            // stored before err is examined, so a request queued with NoServ or NoConn already has
-            // its subscription in place when its messages arrive.
-            subscriptions.Add(tag, sub);
+            // stored when err is NoError, NoServ or NoConn, so a request queued with NoServ or
+            // NoConn already has its subscription in place when its messages arrive.
+            if(err == ErrorCode.NoError || err == ErrorCode.NoServ || err == ErrorCode.NoConn) {
+                subscriptions.Add(tag, sub);
+            }
         }
 
         // NoServ and NoConn are not failures. The native side has queued the request, so only a
