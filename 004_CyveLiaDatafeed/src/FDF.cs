@@ -409,7 +409,7 @@ namespace CyveLia.Datafeed
 				if (err != ErrorCode.NoError)
 				{
 					throw new DatafeedException(err, "ConnInfo.set",
-						"Failed to set conn info, connInfo: " + value);
+						"Failed to set conn info, connInfo: ***");
 				}
 			}
 		}
@@ -943,14 +943,20 @@ namespace CyveLia.Datafeed
 			IntPtr msgCallback_fnPtr = Marshal.GetFunctionPointerForDelegate<RTConsumer.OnMessageDelegate_C>(msgCbWrapper);
 			// The closure is always IntPtr.Zero; OnMessageDelegateWrapper ignores it and looks up
 			// the tag instead.
-			ErrorCode err = FDF_request(req.mImpl, msgCallback_fnPtr, IntPtr.Zero, out int tag);
-			sub.Tag = tag;
+			ErrorCode err;
 
-			// The subscription is stored before the error is examined, so queued requests (NoServ,
-			// NoConn) stay routable. Hashtable.Add throws if the tag is already present.
+			// The request is made and the subscription stored under one lock, so queued requests
+			// (NoServ, NoConn) stay routable and a message for the new tag waits until it is
+			// stored. Hashtable.Add throws if the tag is already present; a request that failed
+			// outright is not stored.
 			using (new FDFLockGuard())
 			{
-				subscriptions.Add(tag, sub);
+				err = FDF_request(req.mImpl, msgCallback_fnPtr, IntPtr.Zero, out int tag);
+				sub.Tag = tag;
+				if (err == ErrorCode.NoError || err == ErrorCode.NoServ || err == ErrorCode.NoConn)
+				{
+					subscriptions.Add(tag, sub);
+				}
 			}
 
 			// NoServ and NoConn are treated as "queued" and only logged. Every other failure
@@ -1135,7 +1141,11 @@ namespace CyveLia.Datafeed
 
 			// The record is created empty and filled in place through rec.mImpl.
 			RTRecord rec = new RTRecord();
-			FDF_get_record(sub.Tag, rec.mImpl);
+			ErrorCode ec = FDF_get_record(sub.Tag, rec.mImpl);
+			if (ec != ErrorCode.NoError)
+			{
+				throw new DatafeedException(ec, nameof(GetRecord), $"Failed to get record, sub: {sub}");
+			}
 			return rec;
 		}
 
