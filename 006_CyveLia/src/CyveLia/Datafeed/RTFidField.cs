@@ -264,7 +264,7 @@ public class RTFidField: IDisposable, IEquatable<RTFidField>, IComparable<RTFidF
 
                     conv = TypeDescriptor.GetConverter(typeof(VAL_T));
 
-                    return (conv == null) ? (VAL_T?)null : (VAL_T)conv.ConvertFromString(returnedFieldContents);
+                    return (conv == null) ? (VAL_T?)null : (VAL_T)conv.ConvertFromInvariantString(returnedFieldContents);
             }
         } catch (Exception e) {
             // Value reads the native data again for the log message.
@@ -358,13 +358,14 @@ public class RTFidField: IDisposable, IEquatable<RTFidField>, IComparable<RTFidF
         }
 
         // Fast exit -- its empty or doesn't exist
-        if (other == null || String.IsNullOrEmpty(other.Value)) {
-            // A null or empty other returns 1, and so does an empty this (below).
+        if (other == null || (String.IsNullOrEmpty(other.Value) && !String.IsNullOrEmpty(this.Value))) {
+            // A null other, or an empty other against a set this, returns 1; an empty this
+            // against a set other returns -1 (below). Two empty values go on to the Id.
             return 1;
         }
 
-        if (String.IsNullOrEmpty(this.Value)) {
-            return 1;
+        if (String.IsNullOrEmpty(this.Value) && !String.IsNullOrEmpty(other.Value)) {
+            return -1;
         }
 
         // Compare the ID -- usually faster than doing the string compare 
@@ -376,7 +377,7 @@ public class RTFidField: IDisposable, IEquatable<RTFidField>, IComparable<RTFidF
         }
 
         // Same field number: values are ordered by culture-sensitive string comparison.
-        return Value.CompareTo(other.Value);
+        return String.Compare(Value, other.Value);
     }
 #endregion
 
