@@ -277,7 +277,7 @@ namespace CyveLia.Datafeed {
                 var err = FDF_set_connection_info_str(bytes);
                 Marshal.FreeHGlobal(bytes);
                 if (err != ErrorCode.NoError) {
-                    throw new DatafeedException(err, "ConnInfo.set", $"Failed to set conn info, connInfo: " + value);
+                    throw new DatafeedException(err, "ConnInfo.set", "Failed to set conn info, connInfo: [excluded]");
                 }
             }
         }
@@ -629,17 +629,19 @@ namespace CyveLia.Datafeed {
             // while native code still holds this function pointer; a local delegate would leave
             // the native library calling freed memory.
             IntPtr cb_pFunc = Marshal.GetFunctionPointerForDelegate(msgCbWrapper);
-            var err = FDF_request(req.mImpl, cb_pFunc, IntPtr.Zero, out var tag);
-            sub.Tag = tag;
+            ErrorCode err;
 
-            // The tag is only known after FDF_request returns, so the entry is added here, outside
-            // the first lock. A message for this tag that arrives in between is dropped by
-            // OnMessageDelegateWrapper. The entry is added even when err is an error code, before
-            // the throw below.
+            // The request is made and the entry added under one lock, so a message for this tag
+            // waits in OnMessageDelegateWrapper until the entry is there. The entry is added only
+            // when the request succeeded or was queued.
             using (new FDFLockGuard()) {
+                err = FDF_request(req.mImpl, cb_pFunc, IntPtr.Zero, out var tag);
+                sub.Tag = tag;
                 // Hashtable.Add throws ArgumentException on a duplicate key, so a tag already
                 // present in the table stops the request here.
-                subscriptions.Add(tag, sub);
+                if (err == ErrorCode.NoError || err == ErrorCode.NoServ || err == ErrorCode.NoConn) {
+                    subscriptions.Add(tag, sub);
+                }
             }
 
             // NoServ and NoConn still return a subscription: the request stays queued on the
@@ -743,15 +745,17 @@ namespace CyveLia.Datafeed {
         /// Gets the current record of a subscription.
         /// </summary>
         /// <param name="sub">The subscription to get the record for. (Requires that a message was recieved with the same RTSubscription)</param>
-        /// <exception cref="DatafeedException">Thrown if sub is null</exception>
+        /// <exception cref="DatafeedException">Thrown if sub is null or no longer valid</exception>
         /// <returns>The current state of the record of the subscription</returns>
         public static RTRecord GetRecord(RTSubscription sub) {
             if(sub == null) {
                 throw new DatafeedException(ErrorCode.Inval, "GetRecord", "sub cannot be null", new ArgumentNullException(nameof(sub)));
             }
             var rec = new RTRecord();
-            // No error
-            FDF_get_record(sub.Tag, rec.mImpl);
+            var err = FDF_get_record(sub.Tag, rec.mImpl);
+            if (err != ErrorCode.NoError) {
+                throw new DatafeedException(err, "GetRecord", $"Failed to get record, sub: {sub}");
+            }
             return rec;
         }
         /// <summary>
