@@ -354,7 +354,10 @@ public class RTRecord: IDisposable, IEnumerable<RTFidField>
   private void Dispose(bool disposing) {
    if (disposed == false) {
     if (current != null) current.Dispose();
-    if (it != IntPtr.Zero) RT_Record_field_iterator_delete(it);
+    if (it != IntPtr.Zero) {
+     RT_Record_field_iterator_delete(it);
+     it = IntPtr.Zero;
+    }
     disposed = true;
    }
   }
@@ -381,12 +384,17 @@ public class RTRecord: IDisposable, IEnumerable<RTFidField>
   public bool MoveNext() {
    if (disposed) throw new ObjectDisposedException("RTRecord.Enumerator");
    // The first MoveNext does not advance the native iterator, because RT_Record_begin already
-   // placed it on the first field. It only allocates the holder that Current fills.
+   // placed it on the first field. It checks for an empty record and allocates the holder that
+   // Current fills.
    if (beforeFirstElement) {
     beforeFirstElement = false;
+    bool first_end;
+    if (!RT_Record_field_iterator_is_end(it, rec.mImpl, out first_end)) throw new DatafeedException(ErrorCode.Unknown, "MoveNext", "The wrapper encountered an error");
+    if (first_end) {
+     pastEnd = true;
+     return false;
+    }
     current = new RTFidField();
-    // This returns true without checking for an empty record, so on a record with no fields
-    // Current is still read from an iterator that sits at its end.
     return true;
    }
    if (pastEnd) return false;
@@ -405,15 +413,19 @@ public class RTRecord: IDisposable, IEnumerable<RTFidField>
   }
   /// <summary>
   /// The old field and iterator are freed before the record is checked. If the record was disposed,
-  /// the enumerator is left with freed handles and beforeFirstElement unchanged.
+  /// the enumerator is left with no iterator and beforeFirstElement unchanged.
   /// </summary>
   public void Reset() {
    if (current != null) current.Dispose();
-   if (it != IntPtr.Zero) RT_Record_field_iterator_delete(it);
+   if (it != IntPtr.Zero) {
+    RT_Record_field_iterator_delete(it);
+    it = IntPtr.Zero;
+   }
    if (rec.disposed) throw new ObjectDisposedException("RTRecord");
    it = RT_Record_field_iterator_new();
    if (!RT_Record_begin(rec.mImpl, it)) throw new DatafeedException(ErrorCode.Unknown, "Reset", "The wrapper encountered an error");
    beforeFirstElement = true;
+   if (disposed) GC.ReRegisterForFinalize(this);
    disposed = false;
    pastEnd = false;
   }
