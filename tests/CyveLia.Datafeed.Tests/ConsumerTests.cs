@@ -54,7 +54,9 @@ namespace CyveLia.Datafeed.Tests
             Assert.Equal((false, ErrorCode.NoError), (events[3].Item1, events[3].Item2));
             Assert.Equal((false, ErrorCode.Access, "login refused: empty user"), events[4]);
 
-            Assert.Equal(ErrorCode.Inval, Assert.Throws<DatafeedException>(() => c.ConnInfo = "ann@host:port").ErrorCode);
+            var badPort = Assert.Throws<DatafeedException>(() => c.ConnInfo = "ann:s3cret@host:port");
+            Assert.Equal(ErrorCode.Inval, badPort.ErrorCode);
+            Assert.DoesNotContain("s3cret", badPort.Message);
             c.SetConnInfo(server.HostPort, "token");
             c.Connect();
             Assert.True(c.IsConnected);

@@ -37,6 +37,7 @@ namespace CyveLia.Datafeed.Tests
             Assert.Equal("410.10", def.GetRecord(viaDefault).Get(300));
 
             FDF.Cancel(sub);
+            Assert.Equal(ErrorCode.NotFound, Assert.Throws<DatafeedException>(() => FDF.GetRecord(sub)).ErrorCode);
             def.Cancel(viaDefault);
             server.Update("NYSE IBM 300=1");
             FDF.Dispatch(200);
@@ -86,8 +87,8 @@ namespace CyveLia.Datafeed.Tests
             var lines = File.ReadAllLines(log);
             Assert.Equal(3, lines.Length);
             Assert.Matches(@"^\d{4}-\d\d-\d\d \d\d:\d\d:\d\d\.\d{3} INFO RTVersion\.cs:50 \.Net version: EDF Linux32 \.Net Standard \(Wrapper\) 5\.9\.0\.0$", lines[0]);
-            Assert.EndsWith(" WARNING FacadeTests.cs:82 kept warning", lines[1]);
-            Assert.EndsWith(" PANIC FacadeTests.cs:83 kept as panic", lines[2]);
+            Assert.EndsWith(" WARNING FacadeTests.cs:83 kept warning", lines[1]);
+            Assert.EndsWith(" PANIC FacadeTests.cs:84 kept as panic", lines[2]);
 
             RTLogger.MaxFileSize = 200;
             Assert.Equal(ErrorCode.NoError, RTLogger.OpenFile(log, true));

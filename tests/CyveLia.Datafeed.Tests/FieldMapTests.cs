@@ -38,6 +38,10 @@ namespace CyveLia.Datafeed.Tests
             Assert.Equal(ErrorCode.NotFound, missing.ErrorCode);
             Assert.Equal(4u, RTFieldMap.Count);
             Assert.Equal("SYMBOL", RTFieldMap.GetFieldName(10));
+
+            RTFieldMap.CreateFromString("");
+            Assert.Equal(0u, RTFieldMap.Count);
+            Assert.Empty(RTFieldMap.Instance);
         }
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using CyveLia.Datafeed;
 using Xunit;
@@ -50,6 +51,12 @@ namespace CyveLia.Datafeed.Tests
             Assert.Equal("", msg.Key);
             Assert.False(msg.IsStale);
             Assert.Empty(msg.ToList());
+
+            // An empty value sorts one way against a set one, whichever side compares.
+            msg.SetString(300, "");
+            msg.SetString(301, "1");
+            RTFidField empty = msg.GetByIndex(0), set = msg.GetByIndex(1);
+            Assert.Equal(-set.CompareTo(empty), empty.CompareTo(set));
         }
 
         [Fact]
@@ -83,6 +90,16 @@ namespace CyveLia.Datafeed.Tests
             Assert.Equal(42, msg.Get<int>(RTFieldId.SEQUENCE));
             Assert.Equal(42L, msg.Get<long>(RTFieldId.SEQUENCE));
             Assert.Equal(101.5, msg.Get<double>(RTFieldId.LAST_1));
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                Assert.Equal((101.5, 101.5m), (msg.Get<double>(RTFieldId.LAST_1), msg.Get<decimal>(RTFieldId.LAST_1)));
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
             Assert.Null(msg.Get<int>(RTFieldId.LAST_1));
             Assert.Equal(new DateTime(2026, 12, 14), msg.Get<DateTime>(RTFieldId.BID_DATE_1));
             Assert.Equal(new TimeSpan(0, 9, 30, 15, 250), msg.Get<TimeSpan>(RTFieldId.BID_TIME_1));
@@ -127,6 +144,13 @@ namespace CyveLia.Datafeed.Tests
             Assert.Equal("411.00", rec.GetField(300).Value);
             Assert.Equal("record MSFT stale: 1 fields: 3\n  2=1\n  10=MSFT\n  300=411.00", rec.ToString());
             Assert.Equal(3, new RTRecord(rec).Count);
+
+            Assert.Empty(new RTRecord());
+            using var again = rec.GetEnumerator();
+            again.Dispose();
+            again.Reset();
+            Assert.True(again.MoveNext());
+            Assert.Equal("1", again.Current.Value);
         }
 
         [Fact]
@@ -154,6 +178,7 @@ namespace CyveLia.Datafeed.Tests
             using var copy = new KeyCounter(kc);
             kc.Dispose();
             Assert.Equal("Key: k3y\nCounter: 12", copy.ToString());
+            Assert.Equal("", new KeyCounter(kc).Key);
             Assert.Equal(("", ""), (new KeyCounter().Key, new KeyCounter(null).Counter));
         }
     }

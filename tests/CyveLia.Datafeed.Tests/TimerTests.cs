@@ -13,6 +13,7 @@ namespace CyveLia.Datafeed.Tests
             Thread.Sleep(20);
             TickValue end = HighResolutionTimer.Value;
             Assert.True(start < end && end > start && start.CompareTo(end) < 0);
+            Assert.True(start != null && !(start == null));
             long us = HighResolutionTimer.DiffMicroseconds(end, start);
             Assert.InRange(us, 15000, 5000000);
             Assert.True(HighResolutionTimer.DiffMicroseconds(start) >= us);
