@@ -74,7 +74,7 @@ namespace CyveLia.Datafeed
 
         [DllImport("fdsrtc_vc143_win32d", EntryPoint = "RT_FieldMap_get_name_by_idx", SetLastError = false, CallingConvention = CallingConvention.Cdecl)]
         [return: MarshalAs(UnmanagedType.I1)]
-        private static extern bool RT_FieldMap_get_name_by_idx(IntPtr f, UInt32 dix, out IntPtr name);
+        private static extern bool RT_FieldMap_get_name_by_idx(IntPtr f, UInt32 idx, out IntPtr name);
 
         [DllImport("fdsrtc_vc143_win32d", EntryPoint = "RT_FieldMap_get_id_by_idx", SetLastError = false, CallingConvention = CallingConvention.Cdecl)]
         [return: MarshalAs(UnmanagedType.I1)]

@@ -46,7 +46,7 @@ namespace CyveLia.Datafeed
 		private extern static bool RT_FieldMap_count(nint f, out uint count);
 		[DllImport("fdsrtc_vc141_x86_win64", EntryPoint = "RT_FieldMap_get_name_by_idx")]
 		[return: MarshalAs(UnmanagedType.I1)]
-		private extern static bool RT_FieldMap_get_name_by_idx(nint f, uint dix, out nint name);
+		private extern static bool RT_FieldMap_get_name_by_idx(nint f, uint idx, out nint name);
 		[DllImport("fdsrtc_vc141_x86_win64", EntryPoint = "RT_FieldMap_get_id_by_idx")]
 		[return: MarshalAs(UnmanagedType.I1)]
 		private extern static bool RT_FieldMap_get_id_by_idx(nint f, uint idx, out int id);

@@ -76,7 +76,7 @@ namespace CyveLia.Datafeed
 
         [DllImport ("fdsrtc_vc141_x86_win64d", CharSet = CharSet.Ansi)]
         [return: MarshalAs(UnmanagedType.I1)]
-        static extern bool RT_FieldMap_get_name_by_idx(IntPtr f, UInt32 dix, out IntPtr name);
+        static extern bool RT_FieldMap_get_name_by_idx(IntPtr f, UInt32 idx, out IntPtr name);
 
         [DllImport ("fdsrtc_vc141_x86_win64d", CharSet = CharSet.Ansi)]
         [return: MarshalAs(UnmanagedType.I1)]

@@ -104,7 +104,7 @@ namespace CyveLia.Datafeed
     [DllImport("fdsrtc_vc143_win32", EntryPoint = "RT_FieldMap_get_name_by_idx")]
     [return: MarshalAs(UnmanagedType.I1)]
     private static extern Boolean RT_FieldMap_get_name_by_idx(IntPtr f,
-                                                              UInt32 dix,
+                                                              UInt32 idx,
                                                               out IntPtr name);
 
     // Native param type is `const rtfm_t *` and return type is

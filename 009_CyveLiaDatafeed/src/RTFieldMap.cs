@@ -107,7 +107,7 @@ namespace CyveLia.Datafeed
 
         [DllImport("fdsrtc_vc143_win64d")]
         [return: MarshalAs(UnmanagedType.I1)]
-        static extern bool RT_FieldMap_get_name_by_idx(IntPtr f, uint dix, out IntPtr name);
+        static extern bool RT_FieldMap_get_name_by_idx(IntPtr f, uint idx, out IntPtr name);
 
         [DllImport("fdsrtc_vc143_win64d")]
         [return: MarshalAs(UnmanagedType.I1)]

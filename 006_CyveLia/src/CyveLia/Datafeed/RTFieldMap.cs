@@ -87,7 +87,7 @@ namespace CyveLia.Datafeed {
 
 		[DllImport("fdsrtc_vc141_x86_win32d")]
 		[return: MarshalAs(UnmanagedType.I1)]
-		private static extern bool RT_FieldMap_get_name_by_idx(IntPtr f, UInt32 dix, out IntPtr name);
+		private static extern bool RT_FieldMap_get_name_by_idx(IntPtr f, UInt32 idx, out IntPtr name);
 
 		[DllImport("fdsrtc_vc141_x86_win32d")]
 		[return: MarshalAs(UnmanagedType.I1)]
