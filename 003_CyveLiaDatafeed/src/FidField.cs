@@ -49,7 +49,7 @@ namespace CyveLia.Datafeed
       {
          if (other == null)
             return false;
-         if ((System.Object)other == (System.Object)this)
+         if (other == this)
             return true;
          return m_fieldDef == other.m_fieldDef && is_equal_value(other);
       }
@@ -58,7 +58,7 @@ namespace CyveLia.Datafeed
       {
          if (obj == null)
             return false;
-         if (obj == (System.Object)this)
+         if (obj == this)
             return true;
 
          // Only the exact type FidField is accepted, not subclasses. Any other non-null type is
@@ -80,7 +80,7 @@ namespace CyveLia.Datafeed
 #region IComparable Members
       public virtual int CompareTo(FidField other)
       {
-         if ((System.Object)this == (System.Object)other)
+         if (this == other)
             return 0;
          // A null other ranks this instance greater. A missing or empty value sorts before a set
          // one, and two such fields are ordered by their definitions.
