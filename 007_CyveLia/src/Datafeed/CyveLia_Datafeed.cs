@@ -958,7 +958,7 @@ namespace CyveLia.Datafeed
                 NativeMethods._dup2(savedErrFd_, STDERR_FILENO);
                 savedErrFd_ = -1;
 
-                NativeMethods.SetConsoleDisabled(true);
+                NativeMethods.SetConsoleDisabled(false);
             }
 
             try
